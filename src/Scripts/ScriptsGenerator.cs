@@ -422,7 +422,7 @@ namespace Alsano.SqlUtils.Scripts
                             // The length group accepts letters so that "(MAX)" matches.
                             // int.TryParse then fails on "MAX" and leaves 0, which GetFieldLength
                             // turns back into "(MAX)".
-                            Regex regex = new Regex(@"^[ ]+\[(?<name>[A-Za-z0-9_]+)\] \[(?<type>[A-Za-z0-9_]+)\](\((?<length>[A-Za-z0-9_]+)(\,(?<digits>[0-9]+))?\))?(?<isnull> NULL| NOT NULL)?( DEFAULT (?<default>.*))?[\,]?$");
+                            Regex regex = new Regex(@"^[ ]+\[(?<name>[A-Za-z0-9_]+)\] \[(?<type>[A-Za-z0-9_]+)\](\((?<length>[A-Za-z0-9_]+)(\,(?<digits>[0-9]+))?\))?(?<isnull> NULL| NOT NULL)?( DEFAULT (?<default>.*?))?[\,]?$");
 
 
                             var m = regex.Match(line);

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Linq;
 using Newtonsoft.Json;
 using System;
+using Alsano.SqlUtils.Helpers;
 using Alsano.SqlUtils.SqlDescriptions;
 using Alsano.SqlUtils.SqlTable;
 namespace Alsano.SqlUtils.SqlLinqQuery;
