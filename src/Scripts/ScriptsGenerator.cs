@@ -581,11 +581,11 @@ namespace Alsano.SqlUtils.Scripts
 
             if (sqlQueryDescription.GroupBy?.Count > 0)
             {
-                sb.AppendLine($"{ident}GROUP BY {string.Join(",", sqlQueryDescription.GroupBy.Select(x => x.TableAlias + ".[" + x.Column + "]"))}");
+                sb.AppendLine($"{ident}GROUP BY {string.Join(",", sqlQueryDescription.GroupBy.Select(x => GetSelectColumn(x.TableAlias, x.Column, null)))}");
             }
             if (sqlQueryDescription.OrderBy?.Count > 0)
             {
-                sb.AppendLine($"{ident}ORDER BY {string.Join(",", sqlQueryDescription.OrderBy.Select(x => $"{x.TableAlias ?? ""}.[{x.Column}] {(x.IsDescending ? " DESC" : "")}"))}");
+                sb.AppendLine($"{ident}ORDER BY {string.Join(",", sqlQueryDescription.OrderBy.Select(x => $"{GetSelectColumn(x.TableAlias, x.Column, null)}{(x.IsDescending ? " DESC" : "")}"))}");
 
             }
 

@@ -20,9 +20,9 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
     private readonly BaseSqlTable<T> _sqlTable;
     private SqlWhereConditionDescription _currentWhereConditionDescription;
     /// <summary>
-    /// Name of the last Queryable/Enumerable method entered; literal values and columns are
-    /// recorded only while this is "Where", so anything visited under another operator leaves the
-    /// filter untouched.
+    /// Name of the Queryable/Enumerable method being visited; literal values and columns are
+    /// recorded in the filter only while this is "Where", and in the order list while it is an
+    /// OrderBy or ThenBy operator. An inner operator's visit restores it when it ends.
     /// </summary>
     private string _currentQueryableMethod;
     
@@ -103,13 +103,14 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
         // Pushed before any work and popped in the finally, so the stack stays balanced even when
         // a bind method throws.
         _methodCallStack.Push(methodCallExpression.Method.Name);
+        var outerQueryableMethod = _currentQueryableMethod;
         try
         {
             if (methodCallExpression.Method.DeclaringType == typeof(Queryable) ||
                 methodCallExpression.Method.DeclaringType == typeof(Enumerable))
             {
-                // Set before the source is visited, so when an inner operator is visited it
-                // overwrites this and later nodes of the outer call see the inner name.
+                // Set before the source is visited; the inner operators' visits put it back when
+                // they end, so this call's own lambda is visited under this name.
                 _currentQueryableMethod = methodCallExpression.Method.Name;
 
                 DebugWriteLine("VisitMethodCall:" + methodCallExpression.Method.Name);
@@ -307,6 +308,7 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
         finally
         {
             _methodCallStack.Pop();
+            _currentQueryableMethod = outerQueryableMethod;
         }
     }
 
@@ -320,8 +322,8 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
     /// <exception cref="NotSupportedException"></exception>
     private Expression BindWhere(Type resultType, Expression source, LambdaExpression predicate)
     {
-        // The source is visited first so inner operators are recorded before this filter replaces
-        // the WhereCondition; with two Where calls only the outermost one survives.
+        // The source is visited first so inner operators are recorded before this filter; a filter
+        // already there is combined with this one by AND.
         Visit(source);
         DebugWriteLine(
             $"BindWhere(): \r\n" +
@@ -329,7 +331,8 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
             $"    source:{source}  \r\n" +
             $"    predicate:{predicate} \r\n");
         _currentWhereConditionDescription = new SqlWhereConditionDescription();
-        _sqlQueryDescription.WhereCondition = _currentWhereConditionDescription;
+        _sqlQueryDescription.WhereCondition = _sqlQueryDescription.WhereCondition == null ? _currentWhereConditionDescription
+            : new SqlWhereConditionDescription() { Operator = SqlWhereConditionOperator.And, Conditions = new List<SqlWhereConditionDescription>() { _sqlQueryDescription.WhereCondition, _currentWhereConditionDescription } };
         Visit(predicate);
         return source;
     }
@@ -435,8 +438,7 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
             $"    source:{source}  \r\n" +
             $"    orderSelector:{orderSelector}  \r\n" +
             $"    isAscending:{isAscending} \r\n");
-        // The list is replaced with an empty one; the visit that follows adds no entries, so the
-        // description ends with an empty order list and the direction is dropped.
+        // The list is replaced, and the visit of the key adds its column with this direction.
         _sqlQueryDescription.OrderBy = new List<SqlOrderByDescription>();
         Visit(orderSelector);
 
@@ -452,6 +454,7 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
             $"    source:{source}  \r\n" +
             $"    orderSelector:{orderSelector}  \r\n" +
             $"    isAscending:{isAscending} \r\n");
+        Visit(orderSelector);
 
         return source;
     }
@@ -516,6 +519,13 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
 
     private Expression BindFirstLast(Expression source, LambdaExpression predicate, string kind, bool isRoot)
     {
+        // A predicate filters like a Where, combined with any Where before it.
+        if (predicate != null)
+        {
+            _currentQueryableMethod = "Where";
+            return BindWhere(source.Type, source, predicate);
+        }
+
         Visit(source);
 
         DebugWriteLine(
@@ -523,10 +533,6 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
             $"    source:{source}  \r\n" +
             $"    take:{kind}  \r\n" +
             $"    isRoot:{isRoot}  \r\n");
-        
-        // The predicate is visited while the current method is this operator's name, so its
-        // comparisons set operators but record no values or columns.
-        Visit(predicate);
 
         return source;
     }
@@ -800,13 +806,21 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
         // falling back to the property name when unmapped.
         if (memberExpression.Expression?.NodeType == ExpressionType.Parameter)
         {
+            var mapped = _sqlTable.ClassMap.GetFieldMap(memberExpression.Member.Name);
             if (_currentQueryableMethod == "Where")
             {
                 _currentWhereConditionDescription.Values ??= new List<SqlWhereConditionValue>();
-                var mapped = _sqlTable.ClassMap.GetFieldMap(memberExpression.Member.Name);
                 _currentWhereConditionDescription.Values.Add(new SqlWhereConditionValue()
                 {
                     Column = mapped?.Name ?? memberExpression.Member.Name,
+                });
+            }
+            else if (_currentQueryableMethod is "OrderBy" or "OrderByDescending" or "ThenBy" or "ThenByDescending")
+            {
+                _sqlQueryDescription.OrderBy.Add(new SqlOrderByDescription()
+                {
+                    Column = mapped?.Name ?? memberExpression.Member.Name,
+                    IsDescending = _currentQueryableMethod.EndsWith("Descending"),
                 });
             }
             return memberExpression;

@@ -1,3 +1,4 @@
+using System.Linq.Expressions;
 using Alsano.SqlUtils.SqlLinqQuery;
 using Xunit;
 using static Alsano.SqlUtils.Tests.ScriptTests;
@@ -23,5 +24,41 @@ public class LinqTextTests
 
         Assert.Equal(string.Format(SelectOrders, "TOP (4) ") +
             "WHERE\n    ([Id]>=2 AND ([OrderName]='O''Brien' OR [Created]<'2024-01-02 03:04:05.000')\n    )\n", text);
+    }
+
+    [Fact]
+    public void Job5_OrderingWritesEachKeyWithItsDirection()
+    {
+        var text = Text(_table.AsQueryable().Where(x => x.Id > 1).OrderByDescending(x => x.Name).ThenBy(x => x.Id).Take(3));
+
+        Assert.Equal(string.Format(SelectOrders, "TOP (3) ") + "WHERE\n    [Id]>1\nORDER BY [OrderName] DESC,[Id]\n", text);
+    }
+
+    [Fact]
+    public void Job5_WhereAfterOrderByKeepsItsFilter()
+    {
+        var text = Text(_table.AsQueryable().OrderBy(x => x.Name).Where(x => x.Id == 2));
+
+        Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    [Id]=2\nORDER BY [OrderName]\n", text);
+    }
+
+    [Fact]
+    public void Job5_TwoWheresAreBothApplied()
+    {
+        var text = Text(_table.AsQueryable().Where(x => x.Id > 1).Where(x => x.Name == "b"));
+
+        Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    ([Id]>1 AND [OrderName]='b')\n", text);
+    }
+
+    [Fact]
+    public void Job5_FirstWithPredicateFiltersLikeWhere()
+    {
+        var query = _table.AsQueryable().Where(x => x.Id > 1);
+        Expression<Func<Order, bool>> predicate = x => x.Id == 2;
+        var first = Expression.Call(typeof(Queryable), nameof(Queryable.First), [typeof(Order)], query.Expression, Expression.Quote(predicate));
+
+        var text = Lf(((BaseQueryProvider)query.Provider).GetQueryText(first));
+
+        Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    ([Id]>1 AND [Id]=2)\n", text);
     }
 }

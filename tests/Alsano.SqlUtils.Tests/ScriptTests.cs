@@ -171,7 +171,7 @@ public class ScriptTests
             "WHERE\n" +
             "    (c.[Country]='IT' OR (c.[Id]>10 AND NOT (c.[Country]='FR')\n" +
             "    ))\n" +
-            "GROUP BY c.[Country]\n",
+            "GROUP BY [c].[Country]\n",
             script);
     }
 
