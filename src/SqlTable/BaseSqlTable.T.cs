@@ -90,8 +90,8 @@ public abstract class BaseSqlTable<T> : BaseSqlTable
                 var value = propertyInfo.GetValue(record, null);
                 var length = this.TableDescriptionGenerator.GetFieldLength(fieldMap);
                 // Strings longer than the column length are truncated. For example, with length
-                // 10, "abcdefghijkl" becomes "abcdefghij".
-                if (value != null && value.GetType() == typeof(string) && length < ((string)value).Length) {         
+                // 10, "abcdefghijkl" becomes "abcdefghij". A length of 0 is (MAX) and cuts nothing.
+                if (value != null && value.GetType() == typeof(string) && length > 0 && length < ((string)value).Length) {         
                     value = value.ToString().Substring(0, length);
                 }
 

@@ -39,3 +39,22 @@ public class OrderTable : BaseSqlTable<Order>
         classMap.GetColumnOrderMap().MapProperty(x => x.Id).MapProperty(x => x.Note, isLast: true);
     }
 }
+
+public class Line
+{
+    public int OrderId { get; set; }
+    public int LineNo { get; set; }
+    public string Text { get; set; }
+}
+
+public class LineTable : BaseSqlTable<Line>
+{
+    public LineTable(string connectionString) : base(connectionString) => Init();
+
+    public override void OnClassMapCreating(SqlClassMap<Line> classMap)
+    {
+        classMap.Name = "Lines";
+        classMap.MapProperty(x => x.Text).SetLength(0);
+        classMap.GetPrimaryKeyMap().MapProperty(x => x.OrderId).MapProperty(x => x.LineNo);
+    }
+}
