@@ -20,7 +20,10 @@ public record SqlType(SqlDbType Db, int Length = 0, byte Precision = 0, byte Sca
         {
             "numeric" => SqlDbType.Decimal,
             "float" when Parameter(0, 53) <= 24 => SqlDbType.Real,
-            var other => Enum.Parse<SqlDbType>(other, true),
+            var other => Enum.TryParse<SqlDbType>(other, true, out var parsed) && parsed is SqlDbType.BigInt or SqlDbType.Int or SqlDbType.SmallInt or SqlDbType.TinyInt
+                or SqlDbType.Bit or SqlDbType.Decimal or SqlDbType.Float or SqlDbType.Real or SqlDbType.DateTime or SqlDbType.DateTime2 or SqlDbType.Date
+                or SqlDbType.UniqueIdentifier or SqlDbType.NVarChar or SqlDbType.NChar or SqlDbType.VarChar or SqlDbType.Char
+                ? parsed : throw new SqlError(2715, $"Cannot find data type {name}: the stand-in does not hold it."),
         };
         return db switch
         {

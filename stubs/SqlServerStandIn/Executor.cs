@@ -8,7 +8,7 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
 {
     private const ushort SelectCommand = 0xC1, InsertCommand = 0xC3, DeleteCommand = 0xC4, MergeCommand = 0x117;
     private static readonly StringComparison IgnoreCase = StringComparison.OrdinalIgnoreCase;
-    private static readonly TSql160Parser Parser = new(true);
+    private readonly TSql160Parser _parser = new(true);
 
     private readonly Dictionary<string, (SqlType Type, object Value)> _variables = new(StringComparer.OrdinalIgnoreCase);
 
@@ -18,7 +18,7 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
 
     public void Run(string sql)
     {
-        var script = (TSqlScript)Parser.Parse(new StringReader(sql), out var errors);
+        var script = (TSqlScript)_parser.Parse(new StringReader(sql), out var errors);
         if (errors.Count > 0)
             throw new SqlError(102, errors[0].Message);
         if (script.Batches.Count > 1)
@@ -356,7 +356,7 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
         if (!name.BaseIdentifier.Value.Equals("sp_tablecollations_100", IgnoreCase))
             throw new SqlError(2812, $"Could not find stored procedure '{Name(name)}'.");
         var text = Values.Text(Eval(procedure.Parameters[0].ParameterValue, Scope.Empty));
-        var tableName = Parser.ParseSchemaObjectName(new StringReader(text.TrimStart('.')), out _);
+        var tableName = _parser.ParseSchemaObjectName(new StringReader(text.TrimStart('.')), out _);
         var database = name.DatabaseIdentifier?.Value;
         var table = (string.IsNullOrEmpty(database) || tableName.BaseIdentifier.Value.StartsWith('#') ? FindTable(tableName) : Server.Databases.GetValueOrDefault(database)?.Tables.GetValueOrDefault(tableName.BaseIdentifier.Value))
             ?? throw new SqlError(208, $"Invalid object name '{text}'.");

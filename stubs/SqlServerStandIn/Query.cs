@@ -224,7 +224,7 @@ public partial class Executor
                 return name switch
                 {
                     "ISNULL" => arguments[0] ?? arguments[1],
-                    "OBJECT_ID" => FindTable(Parser.ParseSchemaObjectName(new StringReader(Values.Text(arguments[0])), out _))?.Id,
+                    "OBJECT_ID" => FindTable(_parser.ParseSchemaObjectName(new StringReader(Values.Text(arguments[0])), out _))?.Id,
                     "DB_ID" => arguments.Count == 0 ? session.Database.Id : Server.Databases.GetValueOrDefault(Values.Text(arguments[0]) ?? "")?.Id,
                     _ => throw new SqlError(195, $"'{f.FunctionName.Value}' is not a recognized built-in function name."),
                 };

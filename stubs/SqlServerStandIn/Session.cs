@@ -42,8 +42,10 @@ public class Session(StandInServer server, TcpClient client)
                 }
             }
         }
-        catch (Exception e) when (e is IOException or SocketException or ObjectDisposedException)
+        catch (Exception e)
         {
+            if (e is not (IOException or SocketException or ObjectDisposedException))
+                Console.Error.WriteLine(e);
         }
         finally
         {

@@ -61,4 +61,13 @@ public class LinqTextTests
 
         Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    ([Id]>1 AND [Id]=2)\n", text);
     }
+
+    [Fact]
+    public void Job5_NotIsWrittenAndUntranslatableNodesAreRefused()
+    {
+        var text = Text(_table.AsQueryable().Where(x => !(x.Id > 1) || x.Name == "z"));
+
+        Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    (NOT ([Id]>1) OR [OrderName]='z')\n", text);
+        Assert.Throws<NotSupportedException>(() => Text(_table.AsQueryable().Where(x => x.Qty > 1)));
+    }
 }

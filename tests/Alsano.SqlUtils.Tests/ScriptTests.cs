@@ -126,6 +126,20 @@ public class ScriptTests
     }
 
     [Fact]
+    public void Job3_ChangedKeyIsDroppedAndAddedBackAndRemovedIndexDropped()
+    {
+        var previous = CreateOrders.Replace("[Id] [INT]", "[Id] [SMALLINT]");
+        var next = CreateOrders[..CreateOrders.IndexOf("CREATE INDEX")];
+
+        Assert.Equal(
+            "ALTER TABLE [Orders] DROP CONSTRAINT [Pk_Orders] WITH ( ONLINE = OFF );\n" +
+            "ALTER TABLE [Orders] ALTER COLUMN [Id] [INT] NOT NULL;\n" +
+            "DROP INDEX [Ix_Orders_Amount_DESC_OrderName] ON [Orders];\n" +
+            "ALTER TABLE [Orders] ADD CONSTRAINT [Pk_Orders] PRIMARY KEY CLUSTERED([Id]); \n",
+            Lf(new ScriptsGenerator().GenerateMigrationScripts(previous, next)));
+    }
+
+    [Fact]
     public void Job4_QueryScriptFromDescription()
     {
         var query = new SqlQueryDescription
