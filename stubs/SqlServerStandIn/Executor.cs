@@ -111,7 +111,7 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
                         throw new SqlError(3701, $"Cannot drop the index '{Name(clause.Object)}.{clause.Index.Value}', because it does not exist or you do not have permission.");
                 break;
             case InsertBulkStatement s:
-                session.PendingBulk = (Table(s.To), s.ColumnDefinitions.Select(c => c.Column.ColumnIdentifier.Value).ToList());
+                session.PendingBulk = Table(s.To);
                 break;
             case CreateDatabaseStatement s:
                 if (Server.Databases.ContainsKey(s.DatabaseName.Value))

@@ -20,8 +20,8 @@ public class Session(StandInServer server, TcpClient client)
     public Dictionary<string, Table> TempTables { get; } = new(StringComparer.OrdinalIgnoreCase);
     public List<string> GlobalTempTables { get; } = [];
     public bool FmtOnly { get; set; }
-    /// <summary>The table and columns that the last `insert bulk` named, which the next BulkLoad message fills.</summary>
-    public (Table Table, List<string> Columns)? PendingBulk { get; set; }
+    /// <summary>The table that the last `insert bulk` named, which the next BulkLoad message fills.</summary>
+    public Table PendingBulk { get; set; }
 
     public void Run()
     {
@@ -51,6 +51,7 @@ public class Session(StandInServer server, TcpClient client)
         {
             lock (server.Lock)
                 End();
+            client.Close();
         }
     }
 
@@ -231,7 +232,7 @@ public class Session(StandInServer server, TcpClient client)
     /// <summary>A BulkLoad message: COLMETADATA, then ROW tokens, then DONE; the rows go into the pending `insert bulk` table.</summary>
     private int Load(TdsReader reader, Executor executor)
     {
-        var (table, _) = PendingBulk ?? throw new SqlError(4022, "Bulk load data was expected but not sent.");
+        var table = PendingBulk ?? throw new SqlError(4022, "Bulk load data was expected but not sent.");
         PendingBulk = null;
         reader.ReadByte();
         var columns = new List<(int Index, TdsReader.TypeInfo Info)>();
