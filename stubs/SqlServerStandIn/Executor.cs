@@ -230,8 +230,7 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
         column.Type = SqlType.From(statement.DataType);
         column.Nullable = statement.AlterTableAlterColumnOption != AlterTableAlterColumnOption.NotNull;
         foreach (var row in table.Rows)
-            row[index] = Values.Coerce(row[index], column.Type) ?? (column.Nullable ? null
-                : throw new SqlError(515, $"Cannot insert the value NULL into column '{column.Name}', table '{table.Name}'; column does not allow nulls. UPDATE fails."));
+            row[index] = NotNull(table, index, Values.Coerce(row[index], column.Type), "UPDATE");
     }
 
     private static void DropElements(Table table, IEnumerable<AlterTableDropTableElement> elements)
@@ -258,6 +257,11 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
     public object[] NewRow(Table table) =>
         table.Columns.Select(c => c.Default == null ? null : Values.Coerce(Eval(c.Default, Scope.Empty), c.Type)).ToArray();
 
+    /// <summary>The value, unless it is a NULL for a NOT NULL column, which the statement cannot write.</summary>
+    private object NotNull(Table table, int index, object value, string statement) =>
+        value != null || table.Columns[index].Nullable ? value
+            : throw new SqlError(515, $"Cannot insert the value NULL into column '{table.Columns[index].Name}', table '{session.Database.Name}.dbo.{table.Name}'; column does not allow nulls. {statement} fails.");
+
     private static string Key(Table table, object[] row) =>
         string.Join("\u0001", table.PrimaryKey.Select(c => Values.Text(row[table.IndexOf(c)])?.TrimEnd().ToUpperInvariant()));
 
@@ -268,8 +272,7 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
         foreach (var row in rows)
         {
             for (int i = 0; i < table.Columns.Count; i++)
-                if (row[i] == null && !table.Columns[i].Nullable)
-                    throw new SqlError(515, $"Cannot insert the value NULL into column '{table.Columns[i].Name}', table '{session.Database.Name}.dbo.{table.Name}'; column does not allow nulls. INSERT fails.");
+                NotNull(table, i, row[i], "INSERT");
             if (table.PrimaryKey.Count > 0 && !keys.Add(Key(table, row)))
                 throw new SqlError(2627, $"Violation of PRIMARY KEY constraint '{table.PrimaryKeyName}'. Cannot insert duplicate key in object 'dbo.{table.Name}'. " +
                     $"The duplicate key value is ({string.Join(", ", table.PrimaryKey.Select(c => Values.Text(row[table.IndexOf(c)])))}).");
@@ -332,16 +335,15 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
                         throw new SqlError(8672, "The MERGE statement attempted to UPDATE or DELETE the same row more than once.");
                     var scope = new Scope(sources, [row, .. sourceRow]);
                     foreach (var (index, value) in update.SetClauses.Cast<AssignmentSetClause>().Select(c => (ColumnIndex(table, c.Column), Eval(c.NewValue, scope))).ToList())
-                        row[index] = Values.Coerce(value, table.Columns[index].Type) ?? (table.Columns[index].Nullable ? null
-                            : throw new SqlError(515, $"Cannot insert the value NULL into column '{table.Columns[index].Name}', table '{table.Name}'; column does not allow nulls. UPDATE fails."));
+                        row[index] = NotNull(table, index, Values.Coerce(value, table.Columns[index].Type), "UPDATE");
                 }
             else if (clause?.Action is InsertMergeAction insert)
             {
                 var scope = new Scope(sources, [null, .. sourceRow]);
                 var row = NewRow(table);
                 var values = ((ValuesInsertSource)insert.Source).RowValues[0].ColumnValues;
-                for (int i = 0; i < values.Count; i++)
-                    row[ColumnIndex(table, insert.Columns[i])] = Values.Coerce(Eval(values[i], scope), table.Columns[ColumnIndex(table, insert.Columns[i])].Type);
+                foreach (var (index, value) in insert.Columns.Select((c, i) => (ColumnIndex(table, c), values[i])))
+                    row[index] = Values.Coerce(Eval(value, scope), table.Columns[index].Type);
                 inserted.Add(row);
             }
         }

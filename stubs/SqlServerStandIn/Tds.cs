@@ -238,10 +238,11 @@ public class TdsReader(byte[] data) : BinaryReader(new MemoryStream(data), Encod
     public object ReadValue(TypeInfo info)
     {
         var type = info.Type;
+        bool shortLength = type is 0xA7 or 0xAF or 0xE7 or 0xEF or 0xA5 or 0xAD, longLength = type is 0x23 or 0x63 or 0x22;
         byte[] bytes;
         if (IsFixed(type))
             bytes = ReadBytes(info.MaxLength);
-        else if (type is 0xA7 or 0xAF or 0xE7 or 0xEF or 0xA5 or 0xAD && info.MaxLength == 0xFFFF)
+        else if (shortLength && info.MaxLength == 0xFFFF)
         {
             if (ReadUInt64() == ulong.MaxValue)
                 return null;
@@ -252,8 +253,8 @@ public class TdsReader(byte[] data) : BinaryReader(new MemoryStream(data), Encod
         }
         else
         {
-            var length = type is 0xA7 or 0xAF or 0xE7 or 0xEF or 0xA5 or 0xAD ? ReadUInt16() : type is 0x23 or 0x63 or 0x22 ? ReadInt32() : ReadByte();
-            if (length == 0xFFFF && type is 0xA7 or 0xAF or 0xE7 or 0xEF or 0xA5 or 0xAD || length < 0 || length == 0 && !(type is 0xA7 or 0xAF or 0xE7 or 0xEF or 0xA5 or 0xAD or 0x23 or 0x63 or 0x22))
+            var length = shortLength ? ReadUInt16() : longLength ? ReadInt32() : ReadByte();
+            if (shortLength ? length == 0xFFFF : longLength ? length < 0 : length == 0)
                 return null;
             bytes = ReadBytes(length);
         }
