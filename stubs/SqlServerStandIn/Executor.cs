@@ -85,9 +85,7 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
                 break;
             case DropTableStatement s:
                 foreach (var name in s.Objects)
-                    if (FindTable(name) != null)
-                        TablesOf(name).Remove(name.BaseIdentifier.Value);
-                    else if (!s.IsIfExists)
+                    if (!TablesOf(name).Remove(name.BaseIdentifier.Value) && !s.IsIfExists)
                         throw new SqlError(3701, $"Cannot drop the table '{Name(name)}', because it does not exist or you do not have permission.");
                 break;
             case AlterTableAddTableElementStatement s:
@@ -358,9 +356,8 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
         if (!name.BaseIdentifier.Value.Equals("sp_tablecollations_100", IgnoreCase))
             throw new SqlError(2812, $"Could not find stored procedure '{Name(name)}'.");
         var text = Values.Text(Eval(procedure.Parameters[0].ParameterValue, Scope.Empty));
-        var tableName = _parser.ParseSchemaObjectName(new StringReader(text.TrimStart('.')), out _);
-        var database = name.DatabaseIdentifier?.Value;
-        var table = (string.IsNullOrEmpty(database) || tableName.BaseIdentifier.Value.StartsWith('#') ? FindTable(tableName) : Server.Databases.GetValueOrDefault(database)?.Tables.GetValueOrDefault(tableName.BaseIdentifier.Value))
+        // The procedure's database names the table's: tempdb..sp_tablecollations_100 N'.[#t]' reads tempdb..[#t].
+        var table = FindTable(_parser.ParseSchemaObjectName(new StringReader($"{name.DatabaseIdentifier?.Value}.{text}".TrimStart('.')), out _))
             ?? throw new SqlError(208, $"Invalid object name '{text}'.");
         var nameType = new SqlType(SqlDbType.NVarChar, 128);
         var types = new[] { new SqlType(SqlDbType.Int), nameType, nameType, nameType };

@@ -225,7 +225,7 @@ public class Session(StandInServer server, TcpClient client)
         if (!procedure.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase))
             throw new SqlError(2812, $"Could not find stored procedure '{procedure}'.");
         foreach (var (name, value) in values.Skip(2))
-            executor.SetVariable(name, value == null ? new SqlType(System.Data.SqlDbType.Int) : Values.TypeOf(value), value);
+            executor.SetVariable(name, Values.TypeOf(value), value);
         executor.Run((string)values[0].Value);
     }
 

@@ -9,13 +9,6 @@ namespace Alsano.SqlUtils.Tests;
 [Collection("StandIn")]
 public class BulkTests(StandInFixture standIn)
 {
-    private OrderTable CreateTable(string name)
-    {
-        var table = new OrderTable(standIn.ConnectionString(), name);
-        table.DropCreateTable();
-        return table;
-    }
-
     private static Order NewOrder(int id, string name, decimal amount = 0, string note = null) =>
         new() { Id = id, Name = name, Amount = amount, Created = new DateTime(2024, 2, id), Note = note };
 
@@ -25,7 +18,7 @@ public class BulkTests(StandInFixture standIn)
     [Fact]
     public void Job7_BulkUpsertInsertsNewRowsAndUpdatesTheOthers()
     {
-        var table = CreateTable("Job7");
+        var table = standIn.CreateTable("Job7");
 
         table.BulkUpsert([NewOrder(1, "a", 1m, "x"), NewOrder(2, "b", 2m)]);
         table.BulkUpsert([NewOrder(2, "b2", 20m, "y"), NewOrder(3, "a name longer than 20", 3m, "0123456789ABC")]);
@@ -36,7 +29,7 @@ public class BulkTests(StandInFixture standIn)
     [Fact]
     public void Job7_BulkUpsertHonoursIgnoredAndOnlyFields()
     {
-        var table = CreateTable("Job7Fields");
+        var table = standIn.CreateTable("Job7Fields");
         table.BulkUpsert([NewOrder(1, "a", 1m, "x"), NewOrder(2, "b", 2m, "y")]);
 
         table.BulkUpsert([NewOrder(1, "a2", 10m, "x2")], ignoreFieldsForUpdate: ["Amount", "Note"]);
@@ -48,7 +41,7 @@ public class BulkTests(StandInFixture standIn)
     [Fact]
     public void Job9_GetByIdsGivesTheRowsOfTheKeys()
     {
-        var table = CreateTable("Job9");
+        var table = standIn.CreateTable("Job9");
         table.BulkUpsert([NewOrder(1, "a"), NewOrder(2, "b"), NewOrder(3, "c")]);
         var lines = new LineTable(standIn.ConnectionString());
         lines.DropCreateTable();
@@ -66,7 +59,7 @@ public class BulkTests(StandInFixture standIn)
     [Fact]
     public void Job10_DeleteByIdsDeletesTheRowsOfTheKeys()
     {
-        var table = CreateTable("Job10");
+        var table = standIn.CreateTable("Job10");
         table.BulkUpsert([NewOrder(1, "a"), NewOrder(2, "b"), NewOrder(3, "c")]);
 
         Assert.Equal(2, table.DeleteByIds([new { Id = 1 }, new { Id = 3 }, new { Id = 7 }]));
@@ -77,7 +70,7 @@ public class BulkTests(StandInFixture standIn)
     [Fact]
     public void Job12_ExecuteToDataTableJoinsATempTable()
     {
-        var table = CreateTable("Job12Temp");
+        var table = standIn.CreateTable("Job12Temp");
         table.BulkUpsert([NewOrder(1, "a", 1m), NewOrder(2, "b", 2m), NewOrder(3, "c", 3m)]);
         var wanted = new OrderTable("", "#Wanted");
         var description = new SqlQueryDescription

@@ -15,20 +15,13 @@ public class DatabaseTests(StandInFixture standIn)
         public void OnQuery(string text) => Texts.Add(text);
     }
 
-    private OrderTable CreateTable(string name)
-    {
-        var table = new OrderTable(standIn.ConnectionString(), name);
-        table.DropCreateTable();
-        return table;
-    }
-
     private static Order NewOrder(int id, string name, decimal amount = 0, int? qty = null) =>
         new() { Id = id, Name = name, Amount = amount, Created = new DateTime(2024, 1, id, 10, 30, 0), Qty = qty };
 
     [Fact]
     public void Job6_DropCreateTableRecreatesTheTableWithItsKey()
     {
-        var table = CreateTable("Job6");
+        var table = standIn.CreateTable("Job6");
         standIn.Insert("Job6", NewOrder(1, "a"));
 
         table.DropCreateTable();
@@ -42,7 +35,7 @@ public class DatabaseTests(StandInFixture standIn)
     [Fact]
     public void Job8_LinqQueriesGiveMappedObjects()
     {
-        var table = CreateTable("Job8");
+        var table = standIn.CreateTable("Job8");
         standIn.Insert("Job8", NewOrder(1, "a", 1.5m), NewOrder(2, "b"), NewOrder(3, "c", 2.25m, 7), NewOrder(4, "d"));
         var recorder = new Recorder();
         table.QueryInterceptor = recorder;
@@ -62,7 +55,7 @@ public class DatabaseTests(StandInFixture standIn)
     [Fact]
     public void Job11_DeleteByQueryDeletesTheMatchingRows()
     {
-        var table = CreateTable("Job11");
+        var table = standIn.CreateTable("Job11");
         standIn.Insert("Job11", NewOrder(1, "a"), NewOrder(2, "b"), NewOrder(3, "c"));
         var limit = 2;
 
@@ -74,7 +67,7 @@ public class DatabaseTests(StandInFixture standIn)
     [Fact]
     public void Job12_SqlCommandReaderRunsSqlAndDescriptions()
     {
-        CreateTable("Job12");
+        standIn.CreateTable("Job12");
         standIn.Insert("Job12", NewOrder(1, "a", 10m, 1), NewOrder(2, "b", 5.5m, 1), NewOrder(3, "c", 1m, 2), NewOrder(4, "d", 2m));
         standIn.Execute("IF OBJECT_ID('Job12Customers', 'U') IS NOT NULL DROP TABLE Job12Customers; CREATE TABLE Job12Customers (Id INT NOT NULL, Country NVARCHAR(10) NULL)");
         foreach (var (id, country) in new[] { (1, "IT"), (2, "FR"), (3, "IT") })

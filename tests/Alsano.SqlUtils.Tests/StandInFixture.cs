@@ -23,6 +23,13 @@ public sealed class StandInFixture : IDisposable
         return command.ExecuteNonQuery();
     }
 
+    public OrderTable CreateTable(string name)
+    {
+        var table = new OrderTable(ConnectionString(), name);
+        table.DropCreateTable();
+        return table;
+    }
+
     public void Insert(string table, params Order[] orders)
     {
         foreach (var order in orders)
