@@ -265,7 +265,7 @@ namespace Alsano.SqlUtils.Scripts
                         {
                             // A changed column that is not in the key leaves the flag false, so a
                             // later changed key column can still trigger the drop.
-                            primaryKeyRemoved = prevSqlDescription.PrimaryKey.Fields.ContainsKey(newSqlField.Name);
+                            primaryKeyRemoved = prevSqlDescription.PrimaryKey?.Fields.ContainsKey(newSqlField.Name) ?? false;
                             if (primaryKeyRemoved)
                                 sb.AppendLine($"ALTER TABLE [{prevSqlDescription.Name}] DROP CONSTRAINT [{prevSqlDescription.PrimaryKey.ConstraintName}] " +
                                   $"WITH ( ONLINE = OFF );");
@@ -775,6 +775,13 @@ namespace Alsano.SqlUtils.Scripts
                     // The operands and the operator are joined with no spaces, so "T.[Id]" Eq "5"
                     // gives "T.[Id]=5".
                     state.Sb.Append(WhereValueToString(whereCondition.Values[0]));
+                    // A null operand, stored with neither column nor value, compares by IS NULL.
+                    if (whereCondition.Operator is SqlWhereConditionOperator.Eq or SqlWhereConditionOperator.Ne &&
+                        whereCondition.Values[1].Column == null && whereCondition.Values[1].Value == null)
+                    {
+                        state.Sb.Append(whereCondition.Operator == SqlWhereConditionOperator.Eq ? " IS NULL" : " IS NOT NULL");
+                        break;
+                    }
                     state.Sb.Append(WhereOperatorToString(whereCondition.Operator));
                     state.Sb.Append(WhereValueToString(whereCondition.Values[1]));
                     break;

@@ -848,6 +848,19 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
     }
     
     /// <summary>
+    /// A constructor call in a filter, such as new DateTime(2026, 3, 3), is evaluated now and
+    /// stored as a literal, like a captured variable.
+    /// </summary>
+    protected override Expression VisitNew(NewExpression newExpression)
+    {
+        if (_currentQueryableMethod != "Where")
+            return base.VisitNew(newExpression);
+        _currentWhereConditionDescription.Values ??= new List<SqlWhereConditionValue>();
+        EvaluateWhereConditionValue(ExpressionUtilities.GetValue(newExpression));
+        return newExpression;
+    }
+
+    /// <summary>
     /// Writes to the console only while DebugWrite is set; the interpolated text is still built
     /// either way.
     /// </summary>

@@ -65,6 +65,18 @@ public class DatabaseTests(StandInFixture standIn)
     }
 
     [Fact]
+    public void Job11_DeleteByQueryWithNullDeletesTheNullRows()
+    {
+        var table = standIn.CreateTable("Job11Null");
+        standIn.Insert("Job11Null", NewOrder(2, "b"));
+        standIn.Execute("INSERT INTO Job11Null (Id, OrderName, Amount, Created, Note) VALUES (1, 'a', 0, '2024-01-01', NULL), (3, 'c', 0, '2024-01-03', NULL)");
+
+        Assert.Equal(2, table.DeleteByQuery(x => x.Note == null));
+
+        Assert.Equal(2, Assert.Single(table.AsQueryable()).Id);
+    }
+
+    [Fact]
     public void Job12_SqlCommandReaderRunsSqlAndDescriptions()
     {
         standIn.CreateTable("Job12");

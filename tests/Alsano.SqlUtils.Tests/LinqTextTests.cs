@@ -63,6 +63,21 @@ public class LinqTextTests
     }
 
     [Fact]
+    public void Job5_NullIsComparedByIsNull()
+    {
+        Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    [OrderName] IS NULL\n", Text(_table.AsQueryable().Where(x => x.Name == null)));
+        Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    [OrderName] IS NOT NULL\n", Text(_table.AsQueryable().Where(x => x.Name != null)));
+    }
+
+    [Fact]
+    public void Job5_ConstructorInFilterIsEvaluated()
+    {
+        var text = Text(_table.AsQueryable().Where(x => x.Created < new DateTime(2026, 3, 3)));
+
+        Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    [Created]<'2026-03-03 00:00:00.000'\n", text);
+    }
+
+    [Fact]
     public void Job5_NotIsWrittenAndUntranslatableNodesAreRefused()
     {
         var text = Text(_table.AsQueryable().Where(x => !(x.Id > 1) || x.Name == "z"));

@@ -140,6 +140,18 @@ public class ScriptTests
     }
 
     [Fact]
+    public void Job3_TableWithoutKeyMigrates()
+    {
+        var previous = "CREATE TABLE Log (\r\n    [At] [DATETIME2] NULL,\r\n    [Text] [NVARCHAR](100) NULL\r\n)\r\n";
+        var next = "CREATE TABLE Log (\r\n    [At] [DATETIME2] NULL,\r\n    [Text] [NVARCHAR](MAX) NULL,\r\n    [Level] [INT] NOT NULL DEFAULT 1\r\n)\r\n";
+
+        Assert.Equal(
+            "ALTER TABLE [Log] ALTER COLUMN [Text] [NVARCHAR](MAX) NULL;\n" +
+            "ALTER TABLE [Log] ADD [Level] [INT] NOT NULL DEFAULT 1;\n",
+            Lf(new ScriptsGenerator().GenerateMigrationScripts(previous, next)));
+    }
+
+    [Fact]
     public void Job4_QueryScriptFromDescription()
     {
         var query = new SqlQueryDescription
