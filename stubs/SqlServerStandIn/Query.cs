@@ -128,7 +128,7 @@ public partial class Executor
                         }
             }
             else if (element is SelectScalarExpression scalar)
-                columns.Add((scalar.ColumnName?.Value ?? (scalar.Expression as ColumnReferenceExpression)?.MultiPartIdentifier.Identifiers[^1].Value ?? "",
+                columns.Add((scalar.ColumnName?.Value ?? (scalar.Expression is ColumnReferenceExpression named ? Last(named) : ""),
                     StaticType(scalar.Expression, set.Sources), scope => Eval(scalar.Expression, scope)));
             else
                 throw new SqlError(141, "A SELECT statement that assigns a value to a variable must not be combined with data-retrieval operations.");
@@ -171,7 +171,7 @@ public partial class Executor
     private (string Name, string Qualifier) Parts(ColumnReferenceExpression column)
     {
         var identifiers = column.MultiPartIdentifier.Identifiers;
-        return (identifiers[^1].Value, identifiers.Count > 1 ? identifiers[^2].Value : null);
+        return (Last(column), identifiers.Count > 1 ? identifiers[^2].Value : null);
     }
 
     private (int Source, int Column) Resolve(List<Source> sources, ColumnReferenceExpression column)

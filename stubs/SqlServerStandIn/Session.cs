@@ -156,10 +156,7 @@ public class Session(StandInServer server, TcpClient client)
                 }
                 catch (Exception e)
                 {
-                    if (e is not SqlError)
-                        Console.Error.WriteLine(e);
-                    writer.Error((e as SqlError)?.Number ?? 50000, e.Message);
-                    writer.Done(inProc ? TdsWriter.DoneProcToken : TdsWriter.DoneToken, 0x02, 0, 0);
+                    Fail(writer, e, inProc ? TdsWriter.DoneProcToken : TdsWriter.DoneToken);
                 }
                 return false;
             case BulkLoad:
@@ -169,10 +166,7 @@ public class Session(StandInServer server, TcpClient client)
                 }
                 catch (Exception e)
                 {
-                    if (e is not SqlError)
-                        Console.Error.WriteLine(e);
-                    writer.Error((e as SqlError)?.Number ?? 50000, e.Message);
-                    writer.Done(TdsWriter.DoneToken, 0x02, 0, 0);
+                    Fail(writer, e, TdsWriter.DoneToken);
                 }
                 return false;
             default:
@@ -180,6 +174,15 @@ public class Session(StandInServer server, TcpClient client)
                 writer.Done(TdsWriter.DoneToken, 0x02, 0, 0);
                 return false;
         }
+    }
+
+    /// <summary>Reports a failed request: the error, with SQL Server's number where it has one, then DONE with its error bit; internal faults are logged.</summary>
+    private static void Fail(TdsWriter writer, Exception e, byte doneToken)
+    {
+        if (e is not SqlError)
+            Console.Error.WriteLine(e);
+        writer.Error((e as SqlError)?.Number ?? 50000, e.Message);
+        writer.Done(doneToken, 0x02, 0, 0);
     }
 
     /// <summary>LOGIN7: any user and password; the session starts in the login's database, which must exist.</summary>
