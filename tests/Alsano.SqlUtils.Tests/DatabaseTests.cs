@@ -69,7 +69,9 @@ public class DatabaseTests(StandInFixture standIn)
     {
         var table = standIn.CreateTable("Job11Null");
         standIn.Insert("Job11Null", NewOrder(2, "b"));
-        standIn.Execute("INSERT INTO Job11Null (Id, OrderName, Amount, Created, Note) VALUES (1, 'a', 0, '2024-01-01', NULL), (3, 'c', 0, '2024-01-03', NULL)");
+        foreach (var order in new[] { NewOrder(1, "a"), NewOrder(3, "c") })
+            standIn.Execute("INSERT INTO Job11Null (Id, OrderName, Amount, Created, Note) VALUES (@id, @name, @amount, @created, @note)",
+                ("@id", order.Id), ("@name", order.Name), ("@amount", order.Amount), ("@created", order.Created), ("@note", order.Note));
 
         Assert.Equal(2, table.DeleteByQuery(x => x.Note == null));
 
