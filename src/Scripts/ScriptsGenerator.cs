@@ -272,13 +272,25 @@ namespace Alsano.SqlUtils.Scripts
 
 
                         }
+                        // ALTER COLUMN takes no DEFAULT, and SQL Server changes no type of a column
+                        // that a default is bound to: the previous default, under the name the
+                        // server gave it, is dropped first, and the new one is added after.
+                        if (!string.IsNullOrWhiteSpace(prevSqlField.DefaultValue))
+                        {
+                            var defaultVariable = $"@{Regex.Replace(newSqlDescription.Name, @"\W", "_")}_{newSqlField.Name}_Default";
+                            var tableName = newSqlDescription.Name.Replace("'", "''");
+                            sb.AppendLine($"DECLARE {defaultVariable} NVARCHAR(128) = (SELECT [name] FROM sys.default_constraints " +
+                                $"WHERE [parent_object_id] = OBJECT_ID(N'{tableName}') AND COL_NAME([parent_object_id], [parent_column_id]) = N'{newSqlField.Name}');");
+                            sb.AppendLine($"IF {defaultVariable} IS NOT NULL EXEC(N'ALTER TABLE [{tableName}] DROP CONSTRAINT [' + {defaultVariable} + N']');");
+                        }
                         sb.AppendLine(
                            $"ALTER TABLE [{newSqlDescription.Name}] ALTER COLUMN [{newSqlField.Name}] " +
                            $"[{newSqlField.SqlType.ToString().ToUpper()}]" +
                            $"{GetFieldLength(newSqlField)}" +
                            $"{GetFieldNullSettings(newSqlField)}" +
-                           $"{GetFieldDefaultValue(newSqlField)}" +
                            $";");
+                        if (!string.IsNullOrWhiteSpace(newSqlField.DefaultValue))
+                            sb.AppendLine($"ALTER TABLE [{newSqlDescription.Name}] ADD{GetFieldDefaultValue(newSqlField)} FOR [{newSqlField.Name}];");
                     }
 
                 }
@@ -774,14 +786,16 @@ namespace Alsano.SqlUtils.Scripts
 
                     // The operands and the operator are joined with no spaces, so "T.[Id]" Eq "5"
                     // gives "T.[Id]=5".
-                    state.Sb.Append(WhereValueToString(whereCondition.Values[0]));
-                    // A null operand, stored with neither column nor value, compares by IS NULL.
-                    if (whereCondition.Operator is SqlWhereConditionOperator.Eq or SqlWhereConditionOperator.Ne &&
-                        whereCondition.Values[1].Column == null && whereCondition.Values[1].Value == null)
+                    // A null operand, stored with neither column nor value, compares the other
+                    // one by IS NULL, on either side.
+                    var nullOperand = whereCondition.Values.FindIndex(x => x.Column == null && x.Value == null);
+                    if (whereCondition.Operator is SqlWhereConditionOperator.Eq or SqlWhereConditionOperator.Ne && nullOperand >= 0)
                     {
+                        state.Sb.Append(WhereValueToString(whereCondition.Values[1 - nullOperand]));
                         state.Sb.Append(whereCondition.Operator == SqlWhereConditionOperator.Eq ? " IS NULL" : " IS NOT NULL");
                         break;
                     }
+                    state.Sb.Append(WhereValueToString(whereCondition.Values[0]));
                     state.Sb.Append(WhereOperatorToString(whereCondition.Operator));
                     state.Sb.Append(WhereValueToString(whereCondition.Values[1]));
                     break;

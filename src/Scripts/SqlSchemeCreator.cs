@@ -78,8 +78,8 @@ END";
         }
 
         /// <summary>
-        /// Only a newly created database gets the history table; an existing database without that
-        /// table is left as it is.
+        /// Creates the database when it is missing, and the history table when the database has
+        /// none, as a database created beforehand does not.
         /// </summary>
         private void EnsureDatabaseExist(string connectionString)
         {
@@ -98,20 +98,23 @@ END";
                     if (oresult != null)
                         int.TryParse(oresult.ToString(), out result);
 
-                    // A zero or missing database_id means the database was not found.
-                    if (result > 0)
-                        return;
-
                     using (var createCommand = new SqlCommand("CREATE DATABASE [" + dbName.Replace("]", "]]") + "]", conn))
                     {
-                        createCommand.ExecuteNonQuery();
-                        // The table must be created inside the new database, so a second
+                        // A zero or missing database_id means the database was not found.
+                        if (result <= 0)
+                            createCommand.ExecuteNonQuery();
+                        // The table must be created inside the database, so a second
                         // connection is opened with the original catalog.
                         conStrBuilder.InitialCatalog = dbName;
 
                         using (var createTableCommand = new SqlConnection(conStrBuilder.ToString()))
                         {
                             createTableCommand.Open();
+                            using (var checkTable = new SqlCommand("SELECT OBJECT_ID(N'__SqlMigrationHistory')", createTableCommand))
+                            {
+                                if (checkTable.ExecuteScalar() is int)
+                                    return;
+                            }
                             using (var command =
                                 new SqlCommand(@"CREATE TABLE __SqlMigrationHistory(
 	[MigrationId] [nvarchar](150) NOT NULL) ON [PRIMARY]", createTableCommand))
@@ -166,7 +169,9 @@ END";
             var sqlStream = assembly.GetManifestResourceStream(dll + sqlMigration + ".sql");
             // The script runs as one batch, so a "GO" separator inside it is sent to the server as
             // plain text.
-            string sql = new StreamReader(sqlStream).ReadToEnd();
+            string sql;
+            using (var reader = new StreamReader(sqlStream))
+                sql = reader.ReadToEnd();
 
             using (var conn = new SqlConnection(connectionString))
             {

@@ -5,6 +5,7 @@ using System.Collections;
 using System.Linq;
 using Newtonsoft.Json;
 using System;
+using System.Globalization;
 using Alsano.SqlUtils.Helpers;
 using Alsano.SqlUtils.SqlDescriptions;
 using Alsano.SqlUtils.SqlTable;
@@ -603,8 +604,8 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
 
 
     /// <summary>
-    /// Only logical NOT is understood; any other unary node, including Convert, makes the
-    /// translation fail.
+    /// Logical NOT and conversions are understood; any other unary node makes the translation
+    /// fail.
     /// </summary>
     protected override Expression VisitUnary(UnaryExpression unaryExpression)
     {
@@ -625,6 +626,15 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
             };
             _currentWhereConditionDescription = conditionDescription;
             Visit(unaryExpression.Operand);
+        }
+        else if (unaryExpression.NodeType is ExpressionType.Convert or ExpressionType.ConvertChecked)
+        {
+            // A converted column, as an enum or nullable property is compared, is the column
+            // itself; a converted value is evaluated, so an enum gives its number.
+            if (_currentQueryableMethod == "Where" && unaryExpression.Operand is not (ParameterExpression or MemberExpression { Expression: ParameterExpression }))
+                EvaluateWhereConditionValue(ExpressionUtilities.GetValue(unaryExpression));
+            else
+                Visit(unaryExpression.Operand);
         }
         else
         {
@@ -734,8 +744,9 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
         {
             if (_currentQueryableMethod == "Where")
             {
-                // A null literal is stored as a value with neither column nor value set; Values
-                // must already exist here, since only VisitMember creates the list.
+                // A null literal is stored as a value with neither column nor value set; it may
+                // come before the column, so the list may not exist yet.
+                _currentWhereConditionDescription.Values ??= new List<SqlWhereConditionValue>();
                 _currentWhereConditionDescription.Values.Add(new SqlWhereConditionValue()
                 {
                 });
@@ -750,11 +761,12 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
     }
 
     /// <summary>
-    /// Turns a runtime value into SQL literal text appended to the current condition; Values must
-    /// be non-null before this is called.
+    /// Turns a runtime value into SQL literal text, written the same under every culture, appended
+    /// to the current condition.
     /// </summary>
     private void EvaluateWhereConditionValue(object value)
     {
+        _currentWhereConditionDescription.Values ??= new List<SqlWhereConditionValue>();
         if (value == null)
         {
             // Null becomes an empty value entry, matching how a null constant is stored.
@@ -775,6 +787,7 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
             case TypeCode.Object:
                 throw new NotSupportedException(string.Format("The constant for '{0}' is not supported", value));
             case TypeCode.String:
+            case TypeCode.Char:
                 _currentWhereConditionDescription.Values.Add(new SqlWhereConditionValue()
                 {
                     Value = $"'{value.ToString().Replace("'", "''")}'",
@@ -783,13 +796,13 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
             case TypeCode.DateTime:
                 _currentWhereConditionDescription.Values.Add(new SqlWhereConditionValue()
                 {
-                    Value = $"\'{((DateTime) value):yyyy-MM-dd HH:mm:ss.fff}\'",
+                    Value = $"\'{((DateTime) value).ToString("yyyy-MM-dd HH:mm:ss.fff", CultureInfo.InvariantCulture)}\'",
                 });
                 break;
             default:
                 _currentWhereConditionDescription.Values.Add(new SqlWhereConditionValue()
                 {
-                    Value = $"{value}",
+                    Value = Convert.ToString(value, CultureInfo.InvariantCulture),
                 });
                 break;
         }

@@ -106,7 +106,8 @@ namespace Alsano.SqlUtils.SqlTable
         }
 
         /// <summary>
-        /// Snapshot of the static defaults taken at construction time.
+        /// Snapshot of the static defaults taken at construction time, under the type map's lock,
+        /// which guards all three defaults.
         /// </summary>
         public TableDescriptionGenerator()
         {
@@ -115,12 +116,12 @@ namespace Alsano.SqlUtils.SqlTable
                 _fieldsTypeMap = new Dictionary<Type, SqlDbType>(_defaulFieldsTypeMap);
             }
 
-            lock (_defaulFieldsLengthMap)
+            lock (_defaulFieldsTypeMap)
             {
                 _fieldsLengthMap = new Dictionary<SqlDbType, int>(_defaulFieldsLengthMap);
             }
 
-            lock (_defaulFieldsDigitshMap)
+            lock (_defaulFieldsTypeMap)
             {
                 _fieldsDigitsMap = new Dictionary<SqlDbType, int>(_defaulFieldsDigitshMap);
             }

@@ -44,6 +44,7 @@ public class Column
     public SqlType Type { get; set; }
     public bool Nullable { get; set; } = true;
     public ScalarExpression Default { get; set; }
+    public string DefaultName { get; set; }
 }
 
 public class Table

@@ -170,6 +170,9 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
         if (baseName.Equals("databases", IgnoreCase) && name.SchemaIdentifier?.Value.Equals("sys", IgnoreCase) == true)
             return View("databases", [("name", new SqlType(SqlDbType.NVarChar, 128)), ("database_id", new SqlType(SqlDbType.Int))],
                 Server.Databases.Values.Select(d => new object[] { d.Name, d.Id }));
+        if (baseName.Equals("default_constraints", IgnoreCase) && name.SchemaIdentifier?.Value.Equals("sys", IgnoreCase) == true)
+            return View("default_constraints", [("name", new SqlType(SqlDbType.NVarChar, 128)), ("parent_object_id", new SqlType(SqlDbType.Int)), ("parent_column_id", new SqlType(SqlDbType.Int))],
+                session.Database.Tables.Values.SelectMany(t => t.Columns.Select((c, i) => new object[] { c.DefaultName, t.Id, i + 1 })).Where(r => r[0] != null));
         if (baseName.Equals("sysprocesses", IgnoreCase))
             return View("sysprocesses", [("spid", new SqlType(SqlDbType.SmallInt)), ("dbid", new SqlType(SqlDbType.SmallInt))],
                 Server.Sessions.Select(s => new object[] { (short)s.Spid, (short)s.Database.Id }));
@@ -195,7 +198,8 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
     {
         foreach (var definitionColumn in definition.ColumnDefinitions)
         {
-            var column = new Column { Name = definitionColumn.ColumnIdentifier.Value, Type = SqlType.From(definitionColumn.DataType), Default = definitionColumn.DefaultConstraint?.Expression };
+            var column = new Column { Name = definitionColumn.ColumnIdentifier.Value, Type = SqlType.From(definitionColumn.DataType) };
+            SetDefault(table, column, definitionColumn.DefaultConstraint);
             if (table.IndexOf(column.Name) >= 0)
                 throw new SqlError(2705, $"Column names in each table must be unique. Column name '{column.Name}' in table '{table.Name}' is specified more than once.");
             column.Nullable = definitionColumn.Constraints.OfType<NullableConstraintDefinition>().LastOrDefault()?.Nullable ?? true;
@@ -209,6 +213,20 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
         }
         foreach (var key in definition.TableConstraints.OfType<UniqueConstraintDefinition>().Where(u => u.IsPrimaryKey))
             SetPrimaryKey(table, key.ConstraintIdentifier?.Value, key.Columns.Select(c => table.Columns[ColumnIndex(table, c.Column)].Name).ToList());
+        foreach (var constraint in definition.TableConstraints.OfType<DefaultConstraintDefinition>())
+        {
+            var column = table.Columns.ElementAtOrDefault(table.IndexOf(constraint.Column.Value)) ?? throw new SqlError(1752, $"Column '{constraint.Column.Value}' in table '{table.Name}' is invalid for creating a default constraint.");
+            if (column.Default != null)
+                throw new SqlError(1781, "Column already has a DEFAULT bound to it.");
+            SetDefault(table, column, constraint);
+        }
+    }
+
+    /// <summary>A column's default constraint, named as written or, like SQL Server, after its table and column.</summary>
+    private static void SetDefault(Table table, Column column, DefaultConstraintDefinition constraint)
+    {
+        column.Default = constraint?.Expression;
+        column.DefaultName = constraint == null ? null : constraint.ConstraintIdentifier?.Value ?? $"DF__{table.Name}__{column.Name}";
     }
 
     private static void SetPrimaryKey(Table table, string name, List<string> columns)
@@ -246,6 +264,8 @@ public partial class Executor(Session session, TdsWriter writer, bool inProc)
                 table.PrimaryKey = [];
                 table.PrimaryKeyName = null;
             }
+            else if (element.TableElementType != TableElementType.Column && table.Columns.FirstOrDefault(c => name.Equals(c.DefaultName, IgnoreCase)) is { } column)
+                SetDefault(table, column, null);
             else
                 throw new SqlError(3728, $"'{name}' is not a constraint.");
         }

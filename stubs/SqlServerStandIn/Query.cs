@@ -225,6 +225,7 @@ public partial class Executor
                 {
                     "ISNULL" => arguments[0] ?? arguments[1],
                     "OBJECT_ID" => FindTable(_parser.ParseSchemaObjectName(new StringReader(Values.Text(arguments[0])), out _))?.Id,
+                    "COL_NAME" => session.Database.Tables.Values.FirstOrDefault(t => t.Id == Convert.ToInt32(arguments[0]))?.Columns.ElementAtOrDefault(Convert.ToInt32(arguments[1]) - 1)?.Name,
                     "DB_ID" => arguments.Count == 0 ? session.Database.Id : Server.Databases.GetValueOrDefault(Values.Text(arguments[0]) ?? "")?.Id,
                     _ => throw new SqlError(195, $"'{f.FunctionName.Value}' is not a recognized built-in function name."),
                 };

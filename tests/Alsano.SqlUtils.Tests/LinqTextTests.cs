@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Linq.Expressions;
 using Alsano.SqlUtils.SqlLinqQuery;
 using Xunit;
@@ -67,6 +68,23 @@ public class LinqTextTests
     {
         Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    [OrderName] IS NULL\n", Text(_table.AsQueryable().Where(x => x.Name == null)));
         Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    [OrderName] IS NOT NULL\n", Text(_table.AsQueryable().Where(x => x.Name != null)));
+        Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    [OrderName] IS NULL\n", Text(_table.AsQueryable().Where(x => null == x.Name)));
+        Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    2<[Id]\n", Text(_table.AsQueryable().Where(x => 2 < x.Id)));
+    }
+
+    [Fact]
+    public void Job5_NullablePropertyAndDecimalUnderAnyCulture()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    ([Qty]>1 AND [Amount]>1.5)\n", Text(_table.AsQueryable().Where(x => x.Qty > 1 && x.Amount > 1.5m)));
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 
     [Fact]
@@ -83,6 +101,6 @@ public class LinqTextTests
         var text = Text(_table.AsQueryable().Where(x => !(x.Id > 1) || x.Name == "z"));
 
         Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    (NOT ([Id]>1) OR [OrderName]='z')\n", text);
-        Assert.Throws<NotSupportedException>(() => Text(_table.AsQueryable().Where(x => x.Qty > 1)));
+        Assert.Throws<NotSupportedException>(() => Text(_table.AsQueryable().Where(x => -x.Id < 0)));
     }
 }

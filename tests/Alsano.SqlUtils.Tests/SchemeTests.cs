@@ -20,6 +20,10 @@ public class SchemeTests(StandInFixture standIn)
         Assert.Equal(["001_CreateCustomers", "002_AddCountry"], history.Select(x => x["MigrationId"]));
         var customer = Assert.Single(SqlCommandReader.ExecuteToDictionary(connectionString, "SELECT Id, Name, Country FROM Customers"));
         Assert.Equal(("Ada", "IT"), (customer["Name"], customer["Country"]));
+
+        standIn.Execute("CREATE DATABASE Job13Empty");
+        new SqlSchemeCreator().UpdateScheme(typeof(SchemeTests).Assembly, standIn.ConnectionString("Job13Empty"));
+        Assert.Equal(2, SqlCommandReader.ExecuteToDictionary(standIn.ConnectionString("Job13Empty"), "SELECT MigrationId FROM __SqlMigrationHistory").Count);
     }
 
     [Fact]

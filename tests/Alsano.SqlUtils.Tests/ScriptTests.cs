@@ -152,6 +152,21 @@ public class ScriptTests
     }
 
     [Fact]
+    public void Job3_ColumnWithDefaultIsAlteredWithoutDefaultAndGetsTheNewOne()
+    {
+        var previous = CreateOrders[..CreateOrders.IndexOf(", CONSTRAINT")];
+        var next = previous.Replace("[Qty] [INT] NULL DEFAULT 0", "[Qty] [BIGINT] NULL DEFAULT 1");
+
+        Assert.Equal(
+            "DECLARE @Orders_Qty_Default NVARCHAR(128) = (SELECT [name] FROM sys.default_constraints " +
+            "WHERE [parent_object_id] = OBJECT_ID(N'Orders') AND COL_NAME([parent_object_id], [parent_column_id]) = N'Qty');\n" +
+            "IF @Orders_Qty_Default IS NOT NULL EXEC(N'ALTER TABLE [Orders] DROP CONSTRAINT [' + @Orders_Qty_Default + N']');\n" +
+            "ALTER TABLE [Orders] ALTER COLUMN [Qty] [BIGINT] NULL;\n" +
+            "ALTER TABLE [Orders] ADD DEFAULT 1 FOR [Qty];\n",
+            Lf(new ScriptsGenerator().GenerateMigrationScripts(previous + ")\r\n", next + ")\r\n")));
+    }
+
+    [Fact]
     public void Job4_QueryScriptFromDescription()
     {
         var query = new SqlQueryDescription
