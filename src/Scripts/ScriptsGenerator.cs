@@ -3,6 +3,7 @@ using System;
 using System.Buffers.Text;
 using System.Collections.Generic;
 using System.Data;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -687,9 +688,9 @@ namespace Alsano.SqlUtils.Scripts
             res += "[" + column + "]";
             if (isNullValue != null)
             {
-                // isNullValue is written with its ToString form, so a string value needs its own
-                // quotes.
-                res += $",{isNullValue})";
+                // isNullValue is written with its invariant ToString form, so a string value needs
+                // its own quotes.
+                res += $",{Convert.ToString(isNullValue, CultureInfo.InvariantCulture)})";
             }
 
             if (aggregation != ColumnAggregationType.NA)

@@ -1,5 +1,7 @@
 using System.Globalization;
 using System.Linq.Expressions;
+using Alsano.SqlUtils.Scripts;
+using Alsano.SqlUtils.SqlDescriptions;
 using Alsano.SqlUtils.SqlLinqQuery;
 using Xunit;
 using static Alsano.SqlUtils.Tests.ScriptTests;
@@ -73,13 +75,14 @@ public class LinqTextTests
     }
 
     [Fact]
-    public void Job5_NullablePropertyAndDecimalUnderAnyCulture()
+    public void Job5_NullablePropertyAndDecimalsUnderAnyCulture()
     {
         var culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
         try
         {
             Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    ([Qty]>1 AND [Amount]>1.5)\n", Text(_table.AsQueryable().Where(x => x.Qty > 1 && x.Amount > 1.5m)));
+            Assert.Equal("SUM(ISNULL([o].[Amount],0.5)) AS [Amount]", new ScriptsGenerator().GetSelectColumn("o", "Amount", null, ColumnAggregationType.Sum, 0.5m));
         }
         finally
         {
