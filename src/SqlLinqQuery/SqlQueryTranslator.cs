@@ -744,12 +744,8 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
         {
             if (_currentQueryableMethod == "Where")
             {
-                // A null literal is stored as a value with neither column nor value set; it may
-                // come before the column, so the list may not exist yet.
-                _currentWhereConditionDescription.Values ??= new List<SqlWhereConditionValue>();
-                _currentWhereConditionDescription.Values.Add(new SqlWhereConditionValue()
-                {
-                });
+                // A null literal is stored as a value with neither column nor value set.
+                EvaluateWhereConditionValue(null);
             }
         }
         else if (_currentQueryableMethod == "Where")
@@ -847,7 +843,6 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
         {
             if (_currentQueryableMethod == "Where")
             {
-                _currentWhereConditionDescription.Values ??= new List<SqlWhereConditionValue>();
                 var value = ExpressionUtilities.GetValue(memberExpression);
                 EvaluateWhereConditionValue(value);
             }
@@ -868,7 +863,6 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
     {
         if (_currentQueryableMethod != "Where")
             return base.VisitNew(newExpression);
-        _currentWhereConditionDescription.Values ??= new List<SqlWhereConditionValue>();
         EvaluateWhereConditionValue(ExpressionUtilities.GetValue(newExpression));
         return newExpression;
     }
