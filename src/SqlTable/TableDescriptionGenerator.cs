@@ -19,7 +19,7 @@ namespace Alsano.SqlUtils.SqlTable
         /// Default CLR-to-SQL type map. Lookups for an unlisted type yield the enum's zero value,
         /// SqlDbType.BigInt, instead of an error.
         /// </summary>
-        private static Dictionary<Type, SqlDbType> _defaulFieldsTypeMap = new Dictionary<Type, SqlDbType>()
+        private static Dictionary<Type, SqlDbType> _defaultFieldsTypeMap = new Dictionary<Type, SqlDbType>()
         {
             {typeof(Int32), SqlDbType.Int},
             {typeof(String), SqlDbType.NVarChar},
@@ -33,7 +33,7 @@ namespace Alsano.SqlUtils.SqlTable
         /// Default lengths per SQL type; unlisted types resolve to 0. Decimal's 18 serves as its
         /// precision.
         /// </summary>
-        private static Dictionary<SqlDbType, int> _defaulFieldsLengthMap = new Dictionary<SqlDbType, int>()
+        private static Dictionary<SqlDbType, int> _defaultFieldsLengthMap = new Dictionary<SqlDbType, int>()
         {
             {SqlDbType.Char , 50 },
             {SqlDbType.NChar , 50 },
@@ -46,7 +46,7 @@ namespace Alsano.SqlUtils.SqlTable
         /// Default digits (scale). With the length map, an unmapped Decimal property becomes
         /// decimal(18,6).
         /// </summary>
-        private static Dictionary<SqlDbType, int> _defaulFieldsDigitshMap = new Dictionary<SqlDbType, int>()
+        private static Dictionary<SqlDbType, int> _defaultFieldsDigitsMap = new Dictionary<SqlDbType, int>()
         {
             {SqlDbType.Decimal , 6 }
         };
@@ -56,51 +56,51 @@ namespace Alsano.SqlUtils.SqlTable
 
         public static void SetDefaultFieldType(Type type, SqlDbType sqlDbType)
         {
-            lock (_defaulFieldsTypeMap)
+            lock (_defaultFieldsTypeMap)
             {
-                _defaulFieldsTypeMap[type] = sqlDbType;
+                _defaultFieldsTypeMap[type] = sqlDbType;
             }
         }
 
         public static void SetDefaultFieldLength(SqlDbType sqlDbType, int length)
         {
-            lock (_defaulFieldsTypeMap)
+            lock (_defaultFieldsTypeMap)
             {
-                _defaulFieldsLengthMap[sqlDbType] = length;
+                _defaultFieldsLengthMap[sqlDbType] = length;
             }
         }
 
         public static void SetDefaultFieldDigits(SqlDbType sqlDbType, int digits)
         {
-            lock (_defaulFieldsTypeMap)
+            lock (_defaultFieldsTypeMap)
             {
-                _defaulFieldsDigitshMap[sqlDbType] = digits;
+                _defaultFieldsDigitsMap[sqlDbType] = digits;
             }
         }
 
         public static SqlDbType GetDefaultFieldType(Type type)
         {
-            lock (_defaulFieldsTypeMap)
+            lock (_defaultFieldsTypeMap)
             {
-                _defaulFieldsTypeMap.TryGetValue(type, out SqlDbType sqlDbType);
+                _defaultFieldsTypeMap.TryGetValue(type, out SqlDbType sqlDbType);
                 return sqlDbType;
             }
         }
 
         public static int SetDefaultFieldLength(SqlDbType sqlDbType)
         {
-            lock (_defaulFieldsTypeMap)
+            lock (_defaultFieldsTypeMap)
             {
-                _defaulFieldsLengthMap.TryGetValue(sqlDbType, out int length);
+                _defaultFieldsLengthMap.TryGetValue(sqlDbType, out int length);
                 return length;
             }
         }
 
         public static int SetDefaultFieldDigits(SqlDbType sqlDbType)
         {
-            lock (_defaulFieldsTypeMap)
+            lock (_defaultFieldsTypeMap)
             {
-                _defaulFieldsDigitshMap.TryGetValue(sqlDbType, out int digits);
+                _defaultFieldsDigitsMap.TryGetValue(sqlDbType, out int digits);
                 return digits;
             }
         }
@@ -111,19 +111,19 @@ namespace Alsano.SqlUtils.SqlTable
         /// </summary>
         public TableDescriptionGenerator()
         {
-            lock (_defaulFieldsTypeMap)
+            lock (_defaultFieldsTypeMap)
             {
-                _fieldsTypeMap = new Dictionary<Type, SqlDbType>(_defaulFieldsTypeMap);
+                _fieldsTypeMap = new Dictionary<Type, SqlDbType>(_defaultFieldsTypeMap);
             }
 
-            lock (_defaulFieldsTypeMap)
+            lock (_defaultFieldsTypeMap)
             {
-                _fieldsLengthMap = new Dictionary<SqlDbType, int>(_defaulFieldsLengthMap);
+                _fieldsLengthMap = new Dictionary<SqlDbType, int>(_defaultFieldsLengthMap);
             }
 
-            lock (_defaulFieldsTypeMap)
+            lock (_defaultFieldsTypeMap)
             {
-                _fieldsDigitsMap = new Dictionary<SqlDbType, int>(_defaulFieldsDigitshMap);
+                _fieldsDigitsMap = new Dictionary<SqlDbType, int>(_defaultFieldsDigitsMap);
             }
         }
 
