@@ -1,6 +1,5 @@
 using Alsano.SqlUtils.SqlDescriptions;
 using System;
-using System.Buffers.Text;
 using System.Collections.Generic;
 using System.Data;
 using System.Globalization;
@@ -151,7 +150,6 @@ namespace Alsano.SqlUtils.Scripts
                 $"    INSERT ( {string.Join(",\r\n       ", sqlTableDescription.Fields.OrderBy(x => x.ColumnOrder).Select(x => $"[{x.Name}]"))}  ) \r\n" +
                     $"    VALUES ( {string.Join(",\r\n       ", sqlTableDescription.Fields.OrderBy(x => x.ColumnOrder).Select(x => $"S.[{x.Name}]"))}  ); \r\n" +
                  $"DROP TABLE {tmpTableName};";
-            ;
 
             return res;
         }
@@ -359,39 +357,39 @@ namespace Alsano.SqlUtils.Scripts
         {
             // Lines must be separated by "\r\n". A script with only "\n" stays one line and cannot
             // be split into tables.
-            var all = script.Split("\r\n");
+            var lines = script.Split("\r\n");
 
-            var scriptTableSqls = new List<string>();
-            string curScriptSq = null;
-            foreach (var line in all)
+            var tableScripts = new List<string>();
+            string currentTableScript = null;
+            foreach (var line in lines)
             {
                 if (line.StartsWith("CREATE TABLE "))
                 {
-                    if (curScriptSq != null)
-                        scriptTableSqls.Add(curScriptSq);
-                    curScriptSq = "";
+                    if (currentTableScript != null)
+                        tableScripts.Add(currentTableScript);
+                    currentTableScript = "";
                 }
                 // Lines before the first "CREATE TABLE " form their own chunk.
                 // ParseSqlTableDescription returns null for that chunk because its first non-blank
                 // line is not CREATE TABLE, and the null is dropped below.
-                curScriptSq += line + "\r\n";
+                currentTableScript += line + "\r\n";
             }
-            if (curScriptSq != null)
-                scriptTableSqls.Add(curScriptSq);
-            var tableDescriptionSq = new Dictionary<string, SqlTableDescription>();
+            if (currentTableScript != null)
+                tableScripts.Add(currentTableScript);
+            var tableDescriptions = new Dictionary<string, SqlTableDescription>();
 
-            foreach (var scriptTableSq in scriptTableSqls)
+            foreach (var tableScript in tableScripts)
             {
-                var sqlTableDescription = ParseSqlTableDescription(scriptTableSq);
+                var sqlTableDescription = ParseSqlTableDescription(tableScript);
                 if (sqlTableDescription != null)
-                    tableDescriptionSq[sqlTableDescription.Name] = sqlTableDescription;
+                    tableDescriptions[sqlTableDescription.Name] = sqlTableDescription;
             }
 
-            return tableDescriptionSq;
+            return tableDescriptions;
         }
         public SqlTableDescription ParseSqlTableDescription(string script)
         {
-            var all = script.Split("\r\n");
+            var lines = script.Split("\r\n");
             var sqlTableDescription = new SqlTableDescription()
             {
                 Fields = new List<SqlFieldDescription>(),
@@ -400,7 +398,7 @@ namespace Alsano.SqlUtils.Scripts
 
             };
             ParseSqlTableDescriptionState state = ParseSqlTableDescriptionState.Create;
-            foreach (var line in all)
+            foreach (var line in lines)
             {
                 // Blank lines are skipped in every state, so they never move the state machine
                 // forward.
@@ -643,7 +641,7 @@ namespace Alsano.SqlUtils.Scripts
 
             return from;
         }
-        private object GenerateJoinFrom(SqlQueryJoinDescription joinDescription)
+        private string GenerateJoinFrom(SqlQueryJoinDescription joinDescription)
         {
             string from = "";
 
@@ -725,12 +723,12 @@ namespace Alsano.SqlUtils.Scripts
         private void AppendQueryCondition(SqlWhereConditionDescription whereCondition, StringBuilder sb, AppendQueryConditionState state)
         {
 
-            bool dontwork = false;
-            // Only the call that opens the buffer sets dontwork, and it is the one that writes the
+            bool opensBuffer = false;
+            // Only the call that opens the buffer sets opensBuffer, and it is the one that writes the
             // rest of the buffer at the end. Nested calls leave their text in the shared buffer.
             if (state.NewLine || state.Sb == null)
             {
-                dontwork = true;
+                opensBuffer = true;
                 if (state.Sb != null)
                     sb.Append(state.Sb);
 
@@ -808,7 +806,7 @@ namespace Alsano.SqlUtils.Scripts
                     break;
             }
 
-            if (dontwork)
+            if (opensBuffer)
                 sb.Append(state.Sb);
             else
             {
