@@ -44,7 +44,7 @@ namespace Alsano.SqlUtils.Scripts
             // Doubling "]" keeps a name such as "a]b" inside the brackets as [a]]b].
             string escapedName = dbName.Replace("]", "]]");
 
-            var createSql = $@"IF EXISTS(select NULL from sys.databases where name= @dbName) 
+            var singleUserSql = $@"IF EXISTS(select NULL from sys.databases where name= @dbName) 
 BEGIN  
     ALTER DATABASE [{escapedName}] SET SINGLE_USER WITH ROLLBACK IMMEDIATE;  
 END 
@@ -64,10 +64,10 @@ END";
             using (var conn = new SqlConnection(conStrBuilder.ToString()))
             {
                 conn.Open();
-                using (var createCommand = new SqlCommand(createSql, conn))
+                using (var singleUserCommand = new SqlCommand(singleUserSql, conn))
                 {
-                    createCommand.Parameters.AddWithValue("@dbName", dbName);
-                    createCommand.ExecuteNonQuery();
+                    singleUserCommand.Parameters.AddWithValue("@dbName", dbName);
+                    singleUserCommand.ExecuteNonQuery();
                     using (var dropCommand = new SqlCommand(dropSql, conn))
                     {
                         dropCommand.Parameters.AddWithValue("@dbName", dbName);
@@ -107,17 +107,17 @@ END";
                         // connection is opened with the original catalog.
                         conStrBuilder.InitialCatalog = dbName;
 
-                        using (var createTableCommand = new SqlConnection(conStrBuilder.ToString()))
+                        using (var dbConnection = new SqlConnection(conStrBuilder.ToString()))
                         {
-                            createTableCommand.Open();
-                            using (var checkTable = new SqlCommand("SELECT OBJECT_ID(N'__SqlMigrationHistory')", createTableCommand))
+                            dbConnection.Open();
+                            using (var checkTable = new SqlCommand("SELECT OBJECT_ID(N'__SqlMigrationHistory')", dbConnection))
                             {
                                 if (checkTable.ExecuteScalar() is int)
                                     return;
                             }
                             using (var command =
                                 new SqlCommand(@"CREATE TABLE __SqlMigrationHistory(
-	[MigrationId] [nvarchar](150) NOT NULL) ON [PRIMARY]", createTableCommand))
+	[MigrationId] [nvarchar](150) NOT NULL) ON [PRIMARY]", dbConnection))
                             {
                                 command.ExecuteNonQuery();
                             }
@@ -132,9 +132,9 @@ END";
             using (var conn = new SqlConnection(connectionString))
             {
                 conn.Open();
-                using (var checkExists = new SqlCommand("SELECT MigrationId FROM __SqlMigrationHistory ORDER BY MigrationId", conn))
+                using (var historyCommand = new SqlCommand("SELECT MigrationId FROM __SqlMigrationHistory ORDER BY MigrationId", conn))
                 {
-                    var reader = checkExists.ExecuteReader();
+                    var reader = historyCommand.ExecuteReader();
                     var dt = new DataTable();
                     dt.Load(reader);
                     // Ids are compared against the resource names exactly as stored, so a stored
@@ -147,16 +147,16 @@ END";
         private List<string> GetAssemblySqlMigrations(System.Reflection.Assembly assembly)
         {
             var resources = assembly.GetManifestResourceNames();
-            var dll = assembly.GetName().Name + ".SqlMigrations.";
+            var resourcePrefix = assembly.GetName().Name + ".SqlMigrations.";
 
             var migrationFileNames = new List<string>();
             foreach (var resource in resources)
             {
-                if (resource.StartsWith(dll))
+                if (resource.StartsWith(resourcePrefix))
                 {
                     // "MyLib.SqlMigrations.001_Init.sql" becomes "001_Init"; this id is what gets
                     // recorded in history.
-                    migrationFileNames.Add(resource.Replace(dll, "").Replace(".sql", ""));
+                    migrationFileNames.Add(resource.Replace(resourcePrefix, "").Replace(".sql", ""));
                 }
             }
 
@@ -165,8 +165,8 @@ END";
 
         private void RunSqlMigration(Assembly assembly, string connectionString, string sqlMigration)
         {
-            var dll = assembly.GetName().Name + ".SqlMigrations.";
-            var sqlStream = assembly.GetManifestResourceStream(dll + sqlMigration + ".sql");
+            var resourcePrefix = assembly.GetName().Name + ".SqlMigrations.";
+            var sqlStream = assembly.GetManifestResourceStream(resourcePrefix + sqlMigration + ".sql");
             // The script runs as one batch, so a "GO" separator inside it is sent to the server as
             // plain text.
             string sql;
@@ -181,10 +181,10 @@ END";
                     // The script and its history row are not in one transaction; if the insert
                     // fails, the script runs again on the next update.
                     command.ExecuteNonQuery();
-                    using (var command2 = new SqlCommand("INSERT INTO __SqlMigrationHistory VALUES (@migrationId)", conn))
+                    using (var historyCommand = new SqlCommand("INSERT INTO __SqlMigrationHistory VALUES (@migrationId)", conn))
                     {
-                        command2.Parameters.AddWithValue("@migrationId", sqlMigration);
-                        command2.ExecuteNonQuery();
+                        historyCommand.Parameters.AddWithValue("@migrationId", sqlMigration);
+                        historyCommand.ExecuteNonQuery();
                     }
                 }
             }
