@@ -136,16 +136,16 @@ namespace Alsano.SqlUtils.SqlLinqQuery
 
         private static List<Dictionary<string, object>> SqlDataReader2Dictionary(SqlDataReader reader)
         {
-            List<Dictionary<string, object>> myTable = new List<Dictionary<string, object>>();
+            List<Dictionary<string, object>> rows = new List<Dictionary<string, object>>();
 
             while (reader.Read())
             {
                 // GetValue returns DBNull.Value for NULL columns. Duplicate column names in a
                 // result make ToDictionary throw.
-                myTable.Add(Enumerable.Range(0, reader.FieldCount).ToDictionary(reader.GetName, reader.GetValue));
+                rows.Add(Enumerable.Range(0, reader.FieldCount).ToDictionary(reader.GetName, reader.GetValue));
             }
 
-            return myTable;
+            return rows;
         }
 
         /// <summary>
@@ -178,10 +178,7 @@ namespace Alsano.SqlUtils.SqlLinqQuery
             {
                 command.CommandTimeout = 300;
 
-                string sqlCommandText = "";
-                sqlCommandText = new ScriptsGenerator().GenerateCreateTableScript(sqlTableDescription, tmpTableName, onlyPrimaries);
-
-                command.CommandText = sqlCommandText;
+                command.CommandText = new ScriptsGenerator().GenerateCreateTableScript(sqlTableDescription, tmpTableName, onlyPrimaries);
                 command.ExecuteNonQuery();
 
                 using (SqlBulkCopy bulkCopy = new SqlBulkCopy(cn))

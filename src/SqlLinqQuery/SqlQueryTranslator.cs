@@ -714,9 +714,9 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
             
             Visit(binaryExpression.Left);
             // The right side always gets a fresh child condition under the saved parent.
-            var conditionR = new SqlWhereConditionDescription();
-            parentWhere.Conditions.Add(conditionR);
-            _currentWhereConditionDescription = conditionR;
+            var rightCondition = new SqlWhereConditionDescription();
+            parentWhere.Conditions.Add(rightCondition);
+            _currentWhereConditionDescription = rightCondition;
             Visit(binaryExpression.Right);
         }
         else
@@ -775,7 +775,7 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
             case TypeCode.Boolean:
                 _currentWhereConditionDescription.Values.Add(new SqlWhereConditionValue()
                 {
-                    Value = (bool) value == true ? "1" : "0",
+                    Value = (bool) value ? "1" : "0",
                 });
                 break;
             // Types without a simple type code, such as Guid, lists or other classes, cannot be

@@ -76,11 +76,10 @@ public abstract class BaseSqlTable<T> : BaseSqlTable
             destTable.Columns.Add(columnInfo);
         }
 
-        var row = 1;
         foreach (var record in records)
         {
             object[] values = new object[propertiesNames.Count];
-            var property = 0;
+            var columnIndex = 0;
             foreach(var propertyName in propertiesNames) {
                 var fieldMap = ClassMap.GetFieldMap(propertyName);
                 var propertyInfo = fieldMap.PropertyInfo;
@@ -95,11 +94,10 @@ public abstract class BaseSqlTable<T> : BaseSqlTable
                     value = value.ToString().Substring(0, length);
                 }
 
-                values[property] = value;
-                property++;
+                values[columnIndex] = value;
+                columnIndex++;
             }                    
             destTable.Rows.Add(values);
-            row++;
         }
 
         return destTable;
@@ -120,7 +118,7 @@ public abstract class BaseSqlTable<T> : BaseSqlTable
             conn.Open();
             string tmpTableName = $"##{SqlTableDescription.Name}_{DateTime.UtcNow.Ticks}";
             SqlCommandReader.InsertIntoTempTable(ConvertPrimaryKeysToDataTable<ID>(ids), tmpTableName, conn, SqlTableDescription, true);
-            var sqlText = new Alsano.SqlUtils.Scripts.ScriptsGenerator().GenerateGetByIdsScript(SqlTableDescription, tmpTableName);
+            var sqlText = new ScriptsGenerator().GenerateGetByIdsScript(SqlTableDescription, tmpTableName);
             return SqlCommandReader.Execute<T>(_connectionString, sqlText);
         }
     }
@@ -148,7 +146,7 @@ public abstract class BaseSqlTable<T> : BaseSqlTable
             // delete runs on the same connection that filled it.
             string tmpTableName = $"##{SqlTableDescription.Name}_{DateTime.UtcNow.Ticks}";
             SqlCommandReader.InsertIntoTempTable(ConvertPrimaryKeysToDataTable<ID>(ids), tmpTableName, conn, SqlTableDescription, true);
-            var sqlText = new Alsano.SqlUtils.Scripts.ScriptsGenerator().GenerateDeleteByIdsScript(SqlTableDescription, tmpTableName);
+            var sqlText = new ScriptsGenerator().GenerateDeleteByIdsScript(SqlTableDescription, tmpTableName);
             using (var command = new SqlCommand(sqlText, conn)) {
                 command.CommandTimeout = 300;
                 return command.ExecuteNonQuery();
