@@ -16,9 +16,9 @@ public class BulkTests(StandInFixture standIn)
         table.AsQueryable().OrderBy(x => x.Id).ToList().Select(x => (x.Id, x.Name, x.Amount, x.Note)).ToList();
 
     [Fact]
-    public void Job7_BulkUpsertInsertsNewRowsAndUpdatesTheOthers()
+    public void BulkUpsertInsertsNewRowsAndUpdatesTheOthers()
     {
-        var table = standIn.CreateTable("Job7");
+        var table = standIn.CreateTable("UpsertOrders");
 
         table.BulkUpsert([NewOrder(1, "a", 1m, "x"), NewOrder(2, "b", 2m)]);
         table.BulkUpsert([NewOrder(2, "b2", 20m, "y"), NewOrder(3, "a name longer than 20", 3m, "0123456789ABC")]);
@@ -27,9 +27,9 @@ public class BulkTests(StandInFixture standIn)
     }
 
     [Fact]
-    public void Job7_BulkUpsertHonoursIgnoredAndOnlyFields()
+    public void BulkUpsertHonoursIgnoredAndOnlyFields()
     {
-        var table = standIn.CreateTable("Job7Fields");
+        var table = standIn.CreateTable("UpsertFieldOrders");
         table.BulkUpsert([NewOrder(1, "a", 1m, "x"), NewOrder(2, "b", 2m, "y")]);
 
         table.BulkUpsert([NewOrder(1, "a2", 10m, "x2")], ignoreFieldsForUpdate: ["Amount", "Note"]);
@@ -39,9 +39,9 @@ public class BulkTests(StandInFixture standIn)
     }
 
     [Fact]
-    public void Job9_GetByIdsGivesTheRowsOfTheKeys()
+    public void GetByIdsGivesTheRowsOfTheKeys()
     {
-        var table = standIn.CreateTable("Job9");
+        var table = standIn.CreateTable("OrdersById");
         table.BulkUpsert([NewOrder(1, "a"), NewOrder(2, "b"), NewOrder(3, "c")]);
         var lines = new LineTable(standIn.ConnectionString());
         lines.DropCreateTable();
@@ -57,9 +57,9 @@ public class BulkTests(StandInFixture standIn)
     }
 
     [Fact]
-    public void Job10_DeleteByIdsDeletesTheRowsOfTheKeys()
+    public void DeleteByIdsDeletesTheRowsOfTheKeys()
     {
-        var table = standIn.CreateTable("Job10");
+        var table = standIn.CreateTable("DeletedByIds");
         table.BulkUpsert([NewOrder(1, "a"), NewOrder(2, "b"), NewOrder(3, "c")]);
 
         Assert.Equal(2, table.DeleteByIds([new { Id = 1 }, new { Id = 3 }, new { Id = 7 }]));
@@ -68,15 +68,15 @@ public class BulkTests(StandInFixture standIn)
     }
 
     [Fact]
-    public void Job12_ExecuteToDataTableJoinsATempTable()
+    public void ExecuteToDataTableJoinsATempTable()
     {
-        var table = standIn.CreateTable("Job12Temp");
+        var table = standIn.CreateTable("TempJoinOrders");
         table.BulkUpsert([NewOrder(1, "a", 1m), NewOrder(2, "b", 2m), NewOrder(3, "c", 3m)]);
         var wanted = new OrderTable("", "#Wanted");
         var description = new SqlQueryDescription
         {
             SelectColumns = [new() { TableAlias = "o", Column = "OrderName" }, new() { TableAlias = "o", Column = "Amount" }],
-            FromTableName = "Job12Temp",
+            FromTableName = "TempJoinOrders",
             FromTableAlias = "o",
             Joins = [new() { TableName = "#Wanted", Alias = "w", JoinType = SqlJoinType.Inner, On = [new() { TableColumn = "Id", Operator = SqlWhereConditionOperator.Eq, OtherTableAlias = "o", OtherTableColumn = "Id" }] }],
             OrderBy = [new() { TableAlias = "o", Column = "Id", IsDescending = true }],

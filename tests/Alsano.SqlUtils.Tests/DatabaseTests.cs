@@ -19,24 +19,24 @@ public class DatabaseTests(StandInFixture standIn)
         new() { Id = id, Name = name, Amount = amount, Created = new DateTime(2024, 1, id, 10, 30, 0), Qty = qty };
 
     [Fact]
-    public void Job6_DropCreateTableRecreatesTheTableWithItsKey()
+    public void DropCreateTableRecreatesTheTableWithItsKey()
     {
-        var table = standIn.CreateTable("Job6");
-        standIn.Insert("Job6", NewOrder(1, "a"));
+        var table = standIn.CreateTable("RecreatedOrders");
+        standIn.Insert("RecreatedOrders", NewOrder(1, "a"));
 
         table.DropCreateTable();
-        standIn.Insert("Job6", NewOrder(1, "a"));
+        standIn.Insert("RecreatedOrders", NewOrder(1, "a"));
 
-        var duplicate = Assert.Throws<SqlException>(() => standIn.Insert("Job6", NewOrder(1, "b")));
+        var duplicate = Assert.Throws<SqlException>(() => standIn.Insert("RecreatedOrders", NewOrder(1, "b")));
         Assert.Equal(2627, duplicate.Number);
         Assert.Single(table.AsQueryable());
     }
 
     [Fact]
-    public void Job8_LinqQueriesGiveMappedObjects()
+    public void LinqQueriesGiveMappedObjects()
     {
-        var table = standIn.CreateTable("Job8");
-        standIn.Insert("Job8", NewOrder(1, "a", 1.5m), NewOrder(2, "b"), NewOrder(3, "c", 2.25m, 7), NewOrder(4, "d"));
+        var table = standIn.CreateTable("QueriedOrders");
+        standIn.Insert("QueriedOrders", NewOrder(1, "a", 1.5m), NewOrder(2, "b"), NewOrder(3, "c", 2.25m, 7), NewOrder(4, "d"));
         var recorder = new Recorder();
         table.QueryInterceptor = recorder;
 
@@ -53,10 +53,10 @@ public class DatabaseTests(StandInFixture standIn)
     }
 
     [Fact]
-    public void Job11_DeleteByQueryDeletesTheMatchingRows()
+    public void DeleteByQueryDeletesTheMatchingRows()
     {
-        var table = standIn.CreateTable("Job11");
-        standIn.Insert("Job11", NewOrder(1, "a"), NewOrder(2, "b"), NewOrder(3, "c"));
+        var table = standIn.CreateTable("DeletedByQuery");
+        standIn.Insert("DeletedByQuery", NewOrder(1, "a"), NewOrder(2, "b"), NewOrder(3, "c"));
         var limit = 2;
 
         Assert.Equal(2, table.DeleteByQuery(x => x.Id >= limit));
@@ -65,12 +65,12 @@ public class DatabaseTests(StandInFixture standIn)
     }
 
     [Fact]
-    public void Job11_DeleteByQueryWithNullDeletesTheNullRows()
+    public void DeleteByQueryWithNullDeletesTheNullRows()
     {
-        var table = standIn.CreateTable("Job11Null");
-        standIn.Insert("Job11Null", NewOrder(2, "b"));
+        var table = standIn.CreateTable("NullNoteOrders");
+        standIn.Insert("NullNoteOrders", NewOrder(2, "b"));
         foreach (var order in new[] { NewOrder(1, "a"), NewOrder(3, "c") })
-            standIn.Execute("INSERT INTO Job11Null (Id, OrderName, Amount, Created, Note) VALUES (@id, @name, @amount, @created, @note)",
+            standIn.Execute("INSERT INTO NullNoteOrders (Id, OrderName, Amount, Created, Note) VALUES (@id, @name, @amount, @created, @note)",
                 ("@id", order.Id), ("@name", order.Name), ("@amount", order.Amount), ("@created", order.Created), ("@note", order.Note));
 
         Assert.Equal(2, table.DeleteByQuery(x => x.Note == null));
@@ -79,23 +79,23 @@ public class DatabaseTests(StandInFixture standIn)
     }
 
     [Fact]
-    public void Job12_SqlCommandReaderRunsSqlAndDescriptions()
+    public void SqlCommandReaderRunsSqlAndDescriptions()
     {
-        standIn.CreateTable("Job12");
-        standIn.Insert("Job12", NewOrder(1, "a", 10m, 1), NewOrder(2, "b", 5.5m, 1), NewOrder(3, "c", 1m, 2), NewOrder(4, "d", 2m));
-        standIn.Execute("IF OBJECT_ID('Job12Customers', 'U') IS NOT NULL DROP TABLE Job12Customers; CREATE TABLE Job12Customers (Id INT NOT NULL, Country NVARCHAR(10) NULL)");
+        standIn.CreateTable("ReaderOrders");
+        standIn.Insert("ReaderOrders", NewOrder(1, "a", 10m, 1), NewOrder(2, "b", 5.5m, 1), NewOrder(3, "c", 1m, 2), NewOrder(4, "d", 2m));
+        standIn.Execute("IF OBJECT_ID('ReaderCustomers', 'U') IS NOT NULL DROP TABLE ReaderCustomers; CREATE TABLE ReaderCustomers (Id INT NOT NULL, Country NVARCHAR(10) NULL)");
         foreach (var (id, country) in new[] { (1, "IT"), (2, "FR"), (3, "IT") })
-            standIn.Execute("INSERT INTO Job12Customers (Id, Country) VALUES (@id, @country)", ("@id", id), ("@country", country));
+            standIn.Execute("INSERT INTO ReaderCustomers (Id, Country) VALUES (@id, @country)", ("@id", id), ("@country", country));
         var connectionString = standIn.ConnectionString();
 
-        var orders = SqlCommandReader.Execute<Order>(connectionString, "SELECT Id, OrderName AS Name, Qty FROM Job12 WHERE Qty IS NOT NULL ORDER BY Id DESC");
-        var rows = SqlCommandReader.ExecuteToDictionary(connectionString, "SELECT COUNT(*) AS Orders, MAX(Amount) AS Largest FROM Job12");
+        var orders = SqlCommandReader.Execute<Order>(connectionString, "SELECT Id, OrderName AS Name, Qty FROM ReaderOrders WHERE Qty IS NOT NULL ORDER BY Id DESC");
+        var rows = SqlCommandReader.ExecuteToDictionary(connectionString, "SELECT COUNT(*) AS Orders, MAX(Amount) AS Largest FROM ReaderOrders");
         var totals = SqlCommandReader.ExecuteToDictionary(connectionString, new SqlQueryDescription
         {
             SelectColumns = [new() { TableAlias = "c", Column = "Country" }, new() { TableAlias = "o", Column = "Amount", Aggregation = ColumnAggregationType.Sum, IsNullValue = 0, Alias = "Total" }],
-            FromTableName = "Job12Customers",
+            FromTableName = "ReaderCustomers",
             FromTableAlias = "c",
-            Joins = [new() { TableName = "Job12", Alias = "o", JoinType = SqlJoinType.Left, On = [new() { TableColumn = "Qty", Operator = SqlWhereConditionOperator.Eq, OtherTableAlias = "c", OtherTableColumn = "Id" }] }],
+            Joins = [new() { TableName = "ReaderOrders", Alias = "o", JoinType = SqlJoinType.Left, On = [new() { TableColumn = "Qty", Operator = SqlWhereConditionOperator.Eq, OtherTableAlias = "c", OtherTableColumn = "Id" }] }],
             GroupBy = [new() { TableAlias = "c", Column = "Country" }],
             OrderBy = [new() { Column = "Country" }],
         });

@@ -17,7 +17,7 @@ public class LinqTextTests
     private static string Text<T>(IQueryable<T> query) => Lf(((ISqlQuery)query).GetQueryText());
 
     [Fact]
-    public void Job5_WhereAndTakeGiveQueryText()
+    public void WhereAndTakeGiveQueryText()
     {
         var minimum = 2;
         var created = new DateTime(2024, 1, 2, 3, 4, 5);
@@ -30,7 +30,7 @@ public class LinqTextTests
     }
 
     [Fact]
-    public void Job5_OrderingWritesEachKeyWithItsDirection()
+    public void OrderingWritesEachKeyWithItsDirection()
     {
         var text = Text(_table.AsQueryable().Where(x => x.Id > 1).OrderByDescending(x => x.Name).ThenBy(x => x.Id).Take(3));
 
@@ -38,7 +38,7 @@ public class LinqTextTests
     }
 
     [Fact]
-    public void Job5_WhereAfterOrderByKeepsItsFilter()
+    public void WhereAfterOrderByKeepsItsFilter()
     {
         var text = Text(_table.AsQueryable().OrderBy(x => x.Name).Where(x => x.Id == 2));
 
@@ -46,7 +46,7 @@ public class LinqTextTests
     }
 
     [Fact]
-    public void Job5_TwoWheresAreBothApplied()
+    public void TwoWheresAreBothApplied()
     {
         var text = Text(_table.AsQueryable().Where(x => x.Id > 1).Where(x => x.Name == "b"));
 
@@ -54,7 +54,7 @@ public class LinqTextTests
     }
 
     [Fact]
-    public void Job5_FirstWithPredicateFiltersLikeWhere()
+    public void FirstWithPredicateFiltersLikeWhere()
     {
         var query = _table.AsQueryable().Where(x => x.Id > 1);
         Expression<Func<Order, bool>> predicate = x => x.Id == 2;
@@ -66,7 +66,7 @@ public class LinqTextTests
     }
 
     [Fact]
-    public void Job5_NullIsComparedByIsNull()
+    public void NullIsComparedByIsNull()
     {
         Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    [OrderName] IS NULL\n", Text(_table.AsQueryable().Where(x => x.Name == null)));
         Assert.Equal(string.Format(SelectOrders, "") + "WHERE\n    [OrderName] IS NOT NULL\n", Text(_table.AsQueryable().Where(x => x.Name != null)));
@@ -75,7 +75,7 @@ public class LinqTextTests
     }
 
     [Fact]
-    public void Job5_NullablePropertyAndDecimalsUnderAnyCulture()
+    public void NullablePropertyAndDecimalsUnderAnyCulture()
     {
         var culture = CultureInfo.CurrentCulture;
         CultureInfo.CurrentCulture = new CultureInfo("de-DE");
@@ -91,7 +91,7 @@ public class LinqTextTests
     }
 
     [Fact]
-    public void Job5_ConstructorInFilterIsEvaluated()
+    public void ConstructorInFilterIsEvaluated()
     {
         var text = Text(_table.AsQueryable().Where(x => x.Created < new DateTime(2026, 3, 3)));
 
@@ -99,7 +99,7 @@ public class LinqTextTests
     }
 
     [Fact]
-    public void Job5_NotIsWrittenAndUntranslatableNodesAreRefused()
+    public void NotIsWrittenAndUntranslatableNodesAreRefused()
     {
         var text = Text(_table.AsQueryable().Where(x => !(x.Id > 1) || x.Name == "z"));
 

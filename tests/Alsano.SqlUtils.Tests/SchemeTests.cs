@@ -9,9 +9,9 @@ namespace Alsano.SqlUtils.Tests;
 public class SchemeTests(StandInFixture standIn)
 {
     [Fact]
-    public void Job13_UpdateSchemeCreatesTheDatabaseAndRunsEachMigrationOnce()
+    public void UpdateSchemeCreatesTheDatabaseAndRunsEachMigrationOnce()
     {
-        var connectionString = standIn.ConnectionString("Job13");
+        var connectionString = standIn.ConnectionString("Migrated");
 
         new SqlSchemeCreator().UpdateScheme(typeof(SchemeTests).Assembly, connectionString);
         new SqlSchemeCreator().UpdateScheme(typeof(SchemeTests).Assembly, connectionString);
@@ -21,22 +21,22 @@ public class SchemeTests(StandInFixture standIn)
         var customer = Assert.Single(SqlCommandReader.ExecuteToDictionary(connectionString, "SELECT Id, Name, Country FROM Customers"));
         Assert.Equal(("Ada", "IT"), (customer["Name"], customer["Country"]));
 
-        standIn.Execute("CREATE DATABASE Job13Empty");
-        new SqlSchemeCreator().UpdateScheme(typeof(SchemeTests).Assembly, standIn.ConnectionString("Job13Empty"));
-        Assert.Equal(2, SqlCommandReader.ExecuteToDictionary(standIn.ConnectionString("Job13Empty"), "SELECT MigrationId FROM __SqlMigrationHistory").Count);
+        standIn.Execute("CREATE DATABASE MigratedEmpty");
+        new SqlSchemeCreator().UpdateScheme(typeof(SchemeTests).Assembly, standIn.ConnectionString("MigratedEmpty"));
+        Assert.Equal(2, SqlCommandReader.ExecuteToDictionary(standIn.ConnectionString("MigratedEmpty"), "SELECT MigrationId FROM __SqlMigrationHistory").Count);
     }
 
     [Fact]
-    public void Job14_DropDbDropsADatabaseInUse()
+    public void DropDbDropsADatabaseInUse()
     {
-        standIn.Execute("CREATE DATABASE Job14");
-        var connectionString = standIn.ConnectionString("Job14");
+        standIn.Execute("CREATE DATABASE Dropped");
+        var connectionString = standIn.ConnectionString("Dropped");
         using (var pooled = new SqlConnection(connectionString))
             pooled.Open();
 
         new SqlSchemeCreator().DropDb(connectionString);
 
-        Assert.Empty(SqlCommandReader.ExecuteToDictionary(standIn.ConnectionString(), "SELECT name FROM sys.databases WHERE name = 'Job14'"));
+        Assert.Empty(SqlCommandReader.ExecuteToDictionary(standIn.ConnectionString(), "SELECT name FROM sys.databases WHERE name = 'Dropped'"));
         // SqlClient tries a login refused with 4060 once more after ConnectRetryInterval (10 s); once is enough here.
         using var again = new SqlConnection(connectionString + ";ConnectRetryCount=0");
         Assert.Equal(4060, Assert.Throws<SqlException>(again.Open).Number);

@@ -47,7 +47,7 @@ public class ScriptTests
     internal static string Lf(string script) => script.Replace("\r\n", "\n");
 
     [Fact]
-    public void Job1_ClassMapGivesTableDescription()
+    public void ClassMapGivesTableDescription()
     {
         var description = new OrderTable("").SqlTableDescription;
 
@@ -69,7 +69,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void Job1_InstanceSetterChangesOnlyThatGenerator()
+    public void InstanceSetterChangesOnlyThatGenerator()
     {
         var changed = new TableDescriptionGenerator().SetFieldLength(SqlDbType.NVarChar, 100).SetFieldType(typeof(int), SqlDbType.BigInt);
         var plain = new TableDescriptionGenerator();
@@ -85,7 +85,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void Job2_CreateTableScripts()
+    public void CreateTableScripts()
     {
         var table = new OrderTable("");
         var generator = new ScriptsGenerator();
@@ -101,7 +101,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void Job3_MigrationScriptBetweenTwoCreateScripts()
+    public void MigrationScriptBetweenTwoCreateScripts()
     {
         var generator = new ScriptsGenerator();
 
@@ -117,7 +117,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void Job3_DefaultOfColumnThatStopsBeingLastIsUnchanged()
+    public void DefaultOfColumnThatStopsBeingLastIsUnchanged()
     {
         var previous = new OrderTableV0(20, "Note").GenerateCreateTableScript();
 
@@ -126,7 +126,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void Job3_ChangedKeyIsDroppedAndAddedBackAndRemovedIndexDropped()
+    public void ChangedKeyIsDroppedAndAddedBackAndRemovedIndexDropped()
     {
         var previous = CreateOrders.Replace("[Id] [INT]", "[Id] [SMALLINT]");
         var next = CreateOrders[..CreateOrders.IndexOf("CREATE INDEX")];
@@ -140,7 +140,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void Job3_TableWithoutKeyMigrates()
+    public void TableWithoutKeyMigrates()
     {
         var previous = "CREATE TABLE Log (\r\n    [At] [DATETIME2] NULL,\r\n    [Text] [NVARCHAR](100) NULL\r\n)\r\n";
         var next = "CREATE TABLE Log (\r\n    [At] [DATETIME2] NULL,\r\n    [Text] [NVARCHAR](MAX) NULL,\r\n    [Level] [INT] NOT NULL DEFAULT 1\r\n)\r\n";
@@ -152,7 +152,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void Job3_ColumnWithDefaultIsAlteredWithoutDefaultAndGetsTheNewOne()
+    public void ColumnWithDefaultIsAlteredWithoutDefaultAndGetsTheNewOne()
     {
         var previous = CreateOrders[..CreateOrders.IndexOf(", CONSTRAINT")];
         var next = previous.Replace("[Qty] [INT] NULL DEFAULT 0", "[Qty] [BIGINT] NULL DEFAULT 1");
@@ -167,7 +167,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void Job4_QueryScriptFromDescription()
+    public void QueryScriptFromDescription()
     {
         var query = new SqlQueryDescription
         {
@@ -217,7 +217,7 @@ public class ScriptTests
     }
 
     [Fact]
-    public void Job4_MergeAndDeleteScripts()
+    public void MergeAndDeleteScripts()
     {
         var description = new OrderTable("").SqlTableDescription;
         var generator = new ScriptsGenerator();
