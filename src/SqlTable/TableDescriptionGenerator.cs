@@ -114,15 +114,7 @@ namespace Alsano.SqlUtils.SqlTable
             lock (_defaultFieldsTypeMap)
             {
                 _fieldsTypeMap = new Dictionary<Type, SqlDbType>(_defaultFieldsTypeMap);
-            }
-
-            lock (_defaultFieldsTypeMap)
-            {
                 _fieldsLengthMap = new Dictionary<SqlDbType, int>(_defaultFieldsLengthMap);
-            }
-
-            lock (_defaultFieldsTypeMap)
-            {
                 _fieldsDigitsMap = new Dictionary<SqlDbType, int>(_defaultFieldsDigitsMap);
             }
         }
