@@ -740,16 +740,9 @@ public class SqlQueryTranslator<T> : ExpressionVisitor,ISqlQueryTranslator
         {
             // assume constant nodes w/ IQueryables are table references                        
         }
-        else if (constantExpression.Value == null)
-        {
-            if (_currentQueryableMethod == "Where")
-            {
-                // A null literal is stored as a value with neither column nor value set.
-                EvaluateWhereConditionValue(null);
-            }
-        }
         else if (_currentQueryableMethod == "Where")
         {
+            // A null literal is stored as a value with neither column nor value set.
             EvaluateWhereConditionValue(constantExpression.Value);
         }
 
